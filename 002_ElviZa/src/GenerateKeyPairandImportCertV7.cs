@@ -1,0 +1,287 @@
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.X509;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Security;
+using System.Security.Cryptography.X509Certificates;
+using System.Windows.Forms;
+using Net.Pkcs11Admin;
+using Net.Pkcs11Interop.Common;
+using Net.Pkcs11Interop.HighLevelAPI;
+using Net.Pkcs11Interop.HighLevelAPI41;
+using Net.Pkcs11Interop.Tests;
+using Net.Pkcs11Interop.Tests.HighLevelAPI;
+using Net.Pkcs11Interop.X501;
+
+namespace ElviZa
+{
+    public class GenerateKeyPairandImportCertV7
+    {
+        private TokenHandle tokenHandle = new TokenHandle();
+
+        private string guideId = "00000000-0000-0000-0000-000000000000";
+
+        private Pkcs11Slot _pkcs11Slot;
+
+        private Pkcs11KeyInfo _pubKeyInfo;
+
+        private SecureString sec_pass = new SecureString();
+
+        private string directory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\";
+
+        private string LibVINADLL = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\GarrotiaDLL\\";
+
+        private string oldSerialNumber = "";
+
+        private string taxcodev7 = "";
+
+        private string tokenserialv7 = "";
+
+        private string uniqueIDV7 = "";
+
+        public Timer myTimer = new Timer();
+
+        private SecureString makeSecureString()
+        {
+            sec_pass = new SecureString();
+            Array.ForEach(guideId.ToArray(), sec_pass.AppendChar);
+            sec_pass.MakeReadOnly();
+            return sec_pass;
+        }
+
+        private string path = $"{System.IO.Directory.GetCurrentDirectory()}\\log.txt";
+        public int GenerateKeyPairV7(string tokenpassword, string librarydll, string companyname, string _taxcode, string _tokenserial, string _requestid, string pCertold, DnEntry[] dnEntriesInput = null)
+        {
+            int result = 0;
+            taxcodev7 = _taxcode;
+            tokenserialv7 = _tokenserial;
+            oldSerialNumber = pCertold;
+            if (tokenpassword != "" && tokenpassword != null)
+            {
+                using (IPkcs11Library pkcs11Library = Settings.Factories.Pkcs11LibraryFactory.LoadPkcs11Library(Settings.Factories, librarydll, Settings.AppType))
+                {
+                    ISlot usableSlot = Helpers.GetUsableSlot(pkcs11Library);
+                    using (ISession iSession = usableSlot.OpenSession(SessionType.ReadWrite))
+                    {
+                        try
+                        {
+                            iSession.Login(CKU.CKU_USER, tokenpassword);
+                            byte[] ckaid = iSession.GenerateRandom(40);
+                            List<IObjectAttribute> list = new List<IObjectAttribute>();
+                            list.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, value: true));
+                            list.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_PRIVATE, value: false));
+                            list.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, companyname + "'s PublicKey"));
+                            list.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, ckaid));
+                            list.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_ENCRYPT, value: true));
+                            list.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_VERIFY, value: true));
+                            list.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_VERIFY_RECOVER, value: true));
+                            list.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_WRAP, value: true));
+                            list.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_MODULUS_BITS, 2048uL));
+                            list.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_PUBLIC_EXPONENT, new byte[3] { 1, 0, 1 }));
+                            List<IObjectAttribute> list2 = new List<IObjectAttribute>();
+                            list2.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, value: true));
+                            list2.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_PRIVATE, value: true));
+                            list2.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, companyname + "'s PrivateKey"));
+                            list2.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, ckaid));
+                            list2.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_SENSITIVE, value: true));
+                            list2.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_DECRYPT, value: true));
+                            list2.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_SIGN, value: true));
+                            list2.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_SIGN_RECOVER, value: true));
+                            list2.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_UNWRAP, value: true));
+                            IMechanism mechanism = iSession.Factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS_KEY_PAIR_GEN);
+                            IObjectHandle publicKeyHandle = null;
+                            IObjectHandle privateKeyHandle = null;
+                            iSession.GenerateKeyPair(mechanism, list, list2, out publicKeyHandle, out privateKeyHandle);
+                            Pkcs11KeyInfo pkcs11KeyInfo = null;
+                            List<ulong> list3 = new List<ulong>();
+                            list3.Add((ulong)CKA.CKA_PRIVATE);
+                            list3.Add((ulong)CKA.CKA_CLASS);
+                            list3.Add((ulong)CKA.CKA_KEY_TYPE);
+                            list3.Add((ulong)CKA.CKA_LABEL);
+                            list3.Add((ulong)CKA.CKA_ID);
+                            List<IObjectAttribute> attributes = iSession.GetAttributeValue(privateKeyHandle, list3);
+                            ulong? num = ReadObjectSize(iSession, privateKeyHandle);
+                            pkcs11KeyInfo = new Pkcs11KeyInfo(privateKeyHandle, list2, num)
+                            {
+                                CkaPrivate = attributes[0].GetValueAsBool(),
+                                CkaClass = attributes[1].GetValueAsUlong(),
+                                CkaKeyType = attributes[2].GetValueAsUlong(),
+                                CkaLabel = attributes[3].GetValueAsString(),
+                                CkaId = attributes[4].GetValueAsByteArray()
+                            };
+                            string csrData = null;
+                            byte[] _csrBytes = null;
+                            if (dnEntriesInput == null)
+                            {
+                                dnEntriesInput = new DnEntry[1] { new DnEntry(new Net.Pkcs11Admin.Configuration.DnEntryDefinition
+                                {
+                                    Oid = "2.5.4.3",
+                                    Name = "commonName",
+                                    ValueType = Net.Pkcs11Admin.Configuration.DnEntryValueType.PrintableString
+                                }, "6AEK347fw8vWE424") };
+                            }
+                            _pkcs11Slot = new Pkcs11Slot(usableSlot);
+                            _pkcs11Slot.GenerateCsr(pkcs11KeyInfo, _pubKeyInfo, dnEntriesInput, HashAlgorithm.SHA256, out csrData, out _csrBytes);
+                            string item = Convert.ToBase64String(_csrBytes, 0, _csrBytes.Length);
+                            MainConnect mainConnect = new MainConnect(makeSecureString(), Config.tokenIDlogin);
+                            var type = "PKCS7";
+                            string data = mainConnect.CreateCert(item, _requestid, _tokenserial, oldSerialNumber, type);
+                            if(data == "0")
+                            {
+                                mainConnect.AddLogGenCertError("Lỗi trong quá trình lấy PKCS7 từ CA", _taxcode, _tokenserial, "6", "APP Đại lý V4 - 2028", "9");
+                                result = 6;
+                                return result;
+                            }
+                            if (data == "1")
+                            {
+                                mainConnect.AddLogGenCertError("Lỗi trong quá trình kết nối CA và API", _taxcode, _tokenserial, "6", "APP Đại lý V4 - 2028", "9");
+                                result = 9;
+                                return result;
+                            }
+                            if (data == "2")
+                            {
+                                mainConnect.AddLogGenCertError("Lỗi không tìm thấy thông tin khách hàng trên API", _taxcode, _tokenserial, "6", "APP Đại lý V4 - 2028", "9");
+                                result = 10;
+                                return result;
+                            }
+                            var strcer = data;
+                            byte[] bytesCert = null;
+                            if (type == "PKCS7")
+                            {
+                                System.IO.File.WriteAllText(this.directory + "CertificationV4.p7b", strcer);
+                                var certFileName = this.directory + "CertificationV4.p7b";
+                                var certPwd = "12345678";
+                                var certCollection = new X509Certificate2Collection();
+                                certCollection.Import(certFileName, certPwd, X509KeyStorageFlags.PersistKeySet);
+                                X509Certificate2 cert = new X509Certificate2(certCollection[0]);
+                                System.IO.File.WriteAllBytes(this.directory + "NewCertificationV4.cer", cert.Export(X509ContentType.Cert));
+                                bytesCert = System.IO.File.ReadAllBytes(this.directory + "NewCertificationV4.cer");
+                            }
+                            else
+                            {
+                                bytesCert = Convert.FromBase64String(strcer);
+                            }
+                            if (!ImportCertificate(iSession, bytesCert, ckaid, companyname))
+                            {
+                                new MainConnect(makeSecureString(), Config.tokenIDlogin).AddLogGenCertError("Lỗi ghi CTS vào Token bằng App", _taxcode, _tokenserial, "6", "APP Đại lý V4 - 2028", "9");
+                                var pCertpath = this.directory + "NewCertificationV4.cer";
+                                var pCertpath1 = this.directory + "CertificationV4.p7b";
+                                if (System.IO.File.Exists(pCertpath))
+                                {
+                                    System.IO.File.Delete(pCertpath);
+                                    System.IO.File.Delete(pCertpath1);
+                                }
+                                iSession.Logout();
+                                result = 2;
+                                return result;
+                            }
+                            new MainConnect(makeSecureString()).DeleteErrorv2(_requestid);
+                            string pCertpath2 = this.directory + "NewCertificationV4.cer";
+                            string pCertpath3 = this.directory + "CertificationV4.p7b";
+                            if (System.IO.File.Exists(pCertpath2))
+                            {
+                                System.IO.File.Delete(pCertpath2);
+                                System.IO.File.Delete(pCertpath3);
+                            }
+                            iSession.Logout();
+                            result = 1;
+                            return result;
+                        }
+                        catch (TimeoutException e)
+                        {
+                            cGlobal.writeLog(e, path);
+                            result = 5;
+                            return result;
+                        }
+                        catch (System.Net.WebException e)
+                        {
+                            cGlobal.writeLog(e, path);
+                            result = 5;
+                            return result;
+                        }
+                        catch (Exception e)
+                        {
+                            cGlobal.writeLog(e, path);
+                            if (e.Message.Contains("CKR_PIN_INCORRECT"))
+                            {
+                                result = 3;
+                                return result;
+                            }
+                            try
+                            {
+                                MainConnect mainConnect2 = new MainConnect(makeSecureString(), Config.tokenIDlogin);
+                                mainConnect2.AddLogGenCertError("Lỗi không tạo được cặp khóa trên APP đại lý", _taxcode, _tokenserial, "6", "APP Đại lý V4 - 2028", "7");
+                                string tokenType = mainConnect2.GetTokenVersion(_tokenserial);
+                                string findString = tokenHandle.CreateRequest(tokenType);
+                                if (findString.Length <= 50)
+                                {
+                                    result = 1;
+                                    return result;
+                                }
+                                string text9 = mainConnect2.CreateCertforException(findString, _requestid, _tokenserial, pCertold);
+                                uniqueIDV7 = text9;
+                                tokenHandle.InstantCer(text9);
+                                mainConnect2.DeleteErrorv2(_requestid);
+                                ModelError.Getlogmessage(1);
+                                result = 1;
+                                return result;
+                            }
+                            catch (Exception e2)
+                            {
+                                cGlobal.writeLog(e2, path);
+                                new MainConnect(makeSecureString(), Config.tokenIDlogin).AddLogGenCertError("Lỗi ứng dụng không thể tạo được cặp khóa ", _taxcode, _tokenserial, "6", "APP Đại lý V4 - 2028", "7");
+                                result = 11;
+                                return result;
+                            }
+                        }
+                    }
+                }
+            }
+            return result;
+        }
+
+        private bool ImportCertificate(ISession session, byte[] fileContent, byte[] ckaid, string companyname)
+        {
+            try
+            {
+                Org.BouncyCastle.X509.X509Certificate x509Certificate = new X509CertificateParser().ReadCertificate(fileContent);
+                List<IObjectAttribute> list = new List<IObjectAttribute>();
+                list.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE));
+                list.Add(new ObjectAttribute(CKA.CKA_TOKEN, true));
+                list.Add(new ObjectAttribute(CKA.CKA_PRIVATE, false));
+                list.Add(new ObjectAttribute(CKA.CKA_MODIFIABLE, true));
+                list.Add(new ObjectAttribute(CKA.CKA_LABEL, companyname + "'s SmartSign ID"));
+                list.Add(new ObjectAttribute(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509));
+                list.Add(new ObjectAttribute(CKA.CKA_TRUSTED, false));
+                list.Add(new ObjectAttribute(CKA.CKA_SUBJECT, x509Certificate.SubjectDN.GetDerEncoded()));
+                list.Add(new ObjectAttribute(CKA.CKA_ID, ckaid));
+                list.Add(new ObjectAttribute(CKA.CKA_ISSUER, x509Certificate.IssuerDN.GetDerEncoded()));
+                list.Add(new ObjectAttribute(CKA.CKA_SERIAL_NUMBER, new DerInteger(x509Certificate.SerialNumber).GetDerEncoded()));
+                list.Add(new ObjectAttribute(CKA.CKA_VALUE, x509Certificate.GetEncoded()));
+                session.CreateObject(list);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        private ulong? ReadObjectSize(ISession session, IObjectHandle objectHandle)
+        {
+            ulong? result = null;
+            try
+            {
+                result = session.GetObjectSize(objectHandle);
+                return result;
+            }
+            catch
+            {
+                return result;
+            }
+        }
+    }
+}
