@@ -14,7 +14,6 @@ using Net.Pkcs11Interop.HighLevelAPI;
 using Net.Pkcs11Interop.HighLevelAPI41;
 using Net.Pkcs11Interop.Tests;
 using Net.Pkcs11Interop.Tests.HighLevelAPI;
-using Net.Pkcs11Interop.X501;
 
 namespace ElviZa
 {

@@ -27,7 +27,7 @@ namespace ElviZa
         private string LibVINADLL = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\VinaDLL\";
         //***********************
 
-        private string guideId = "YOUR-CLIENT-KEY-PLACEHOLDER";
+        private string guideId = "00000000-0000-0000-0000-000000000000";
         private SecureString sec_pass = new SecureString();
 
 
@@ -148,7 +148,7 @@ namespace ElviZa
 
                                 Oid = "2.5.4.3",
                                 Name = "commonName",
-                                ValueType = Net.Pkcs11Admin.Configuration.DnEntryValueType.Printable
+                                ValueType = Net.Pkcs11Admin.Configuration.DnEntryValueType.PrintableString
                             },
                             "6AEK347fw8vWE424");
                             _entries = new DnEntry[1];

@@ -5,7 +5,6 @@ using Net.Pkcs11Interop.HighLevelAPI;
 using Net.Pkcs11Interop.HighLevelAPI41;
 using Net.Pkcs11Interop.Tests;
 using Net.Pkcs11Interop.Tests.HighLevelAPI;
-using Net.Pkcs11Interop.Tests.Settings;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.X509;
@@ -15,7 +14,6 @@ using System.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 using ElviZa.Class;
-using ElviZa.Common.Extensions;
 
 namespace ElviZa
 {

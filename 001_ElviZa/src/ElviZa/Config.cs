@@ -7,6 +7,7 @@ namespace ElviZa
        static public string linkAPI = "http://appapi.provider.example";
        static public string StatusString = "";
        static public string linkAPISign = "https://gcn.provider.example/";
+       static public string linkTMS = "http://tms2.provider.example:3003/";
        static public string linkAPIGetContractDate = "http://raapi.provider.example/customers/getcontractdate?token=YOUR_TOKEN&serial=";
        static public string linkAPIGetCity = "http://raapi.provider.example/customers/getcity?token=YOUR_TOKEN&id=";
        static public string linkAPIGetCustomer = "http://raapi.provider.example/customers/getcustomerbyserial?token=YOUR_TOKEN&serial=";

@@ -9,7 +9,7 @@ namespace ElviZa
 {
     public class MainConnect
     {
-        private string guideId = "GUIDE-ID-PLACEHOLDER";
+        private string guideId = "00000000-0000-0000-0000-000000000000";
         private string tokenLogin { get; set; }
 
         private SecureString sec_pass = new SecureString();
@@ -613,9 +613,9 @@ namespace ElviZa
             return result;
         }
 
-        public List<CertInformation> GetCertificationInfomationv2(string taxCode_IdNum, string serialNumber)
+        public List<Class.CertInfomation> GetCertificationInfomationv2(string taxCode_IdNum, string serialNumber)
         {
-            List<CertInformation> result = new List<CertInformation>();
+            List<Class.CertInfomation> result = new List<Class.CertInfomation>();
             JavaScriptSerializer js = new JavaScriptSerializer();
 
             var user = js.Deserialize<UserInfo>(this.tokenLogin);
@@ -645,7 +645,7 @@ namespace ElviZa
                     {
                         JavaScriptSerializer js1 = new JavaScriptSerializer();
 
-                        result = js1.Deserialize<List<CertInformation>>(resultReturn);
+                        result = js1.Deserialize<List<Class.CertInfomation>>(resultReturn);
                     }
                     break;
             }

@@ -11,7 +11,7 @@ namespace ElviZa
     {
         private string tokenLogin { get; set; }
 
-        string guideId = "YOUR_GUIDE_ID";
+        string guideId = "00000000-0000-0000-0000-000000000000";
 
         Object compareGuideID = "";
         SecureString sec_pass = new SecureString();

@@ -89,7 +89,7 @@ namespace ElviZa
         {
             try
             {
-                System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("http://tms2.provider.example:3003/customers/getstatustmsnew?tokenid=" + serialnumber);
+                System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(Config.linkTMS + "customers/getstatustmsnew?tokenid=" + serialnumber);
                 request.KeepAlive = true;
                 request.Method = "GET";
 

@@ -1,0 +1,7 @@
+namespace ElviZa
+{
+    public class ClientGen
+    {
+        public string token { get; set; }
+    }
+}
