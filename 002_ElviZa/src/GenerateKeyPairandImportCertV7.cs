@@ -248,18 +248,18 @@ namespace ElviZa
             {
                 Org.BouncyCastle.X509.X509Certificate x509Certificate = new X509CertificateParser().ReadCertificate(fileContent);
                 List<IObjectAttribute> list = new List<IObjectAttribute>();
-                list.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE));
-                list.Add(new ObjectAttribute(CKA.CKA_TOKEN, true));
-                list.Add(new ObjectAttribute(CKA.CKA_PRIVATE, false));
-                list.Add(new ObjectAttribute(CKA.CKA_MODIFIABLE, true));
-                list.Add(new ObjectAttribute(CKA.CKA_LABEL, companyname + "'s SmartSign ID"));
-                list.Add(new ObjectAttribute(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509));
-                list.Add(new ObjectAttribute(CKA.CKA_TRUSTED, false));
-                list.Add(new ObjectAttribute(CKA.CKA_SUBJECT, x509Certificate.SubjectDN.GetDerEncoded()));
-                list.Add(new ObjectAttribute(CKA.CKA_ID, ckaid));
-                list.Add(new ObjectAttribute(CKA.CKA_ISSUER, x509Certificate.IssuerDN.GetDerEncoded()));
-                list.Add(new ObjectAttribute(CKA.CKA_SERIAL_NUMBER, new DerInteger(x509Certificate.SerialNumber).GetDerEncoded()));
-                list.Add(new ObjectAttribute(CKA.CKA_VALUE, x509Certificate.GetEncoded()));
+                list.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE));
+                list.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, true));
+                list.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_PRIVATE, false));
+                list.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_MODIFIABLE, true));
+                list.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, companyname + "'s SmartSign ID"));
+                list.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509));
+                list.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TRUSTED, false));
+                list.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SUBJECT, x509Certificate.SubjectDN.GetDerEncoded()));
+                list.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, ckaid));
+                list.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ISSUER, x509Certificate.IssuerDN.GetDerEncoded()));
+                list.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SERIAL_NUMBER, new DerInteger(x509Certificate.SerialNumber).GetDerEncoded()));
+                list.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_VALUE, x509Certificate.GetEncoded()));
                 session.CreateObject(list);
                 return true;
             }

@@ -412,18 +412,18 @@ namespace ElviZa
             {
                 Org.BouncyCastle.X509.X509Certificate cert = new X509CertificateParser().ReadCertificate(fileContent);
                 List<IObjectAttribute> objectAttributes = new List<IObjectAttribute>();
-                objectAttributes.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE));
-                objectAttributes.Add(new ObjectAttribute(CKA.CKA_TOKEN, true));
-                objectAttributes.Add(new ObjectAttribute(CKA.CKA_PRIVATE, false));
-                objectAttributes.Add(new ObjectAttribute(CKA.CKA_MODIFIABLE, true));
-                objectAttributes.Add(new ObjectAttribute(CKA.CKA_LABEL, companyname + "'s SmartSign ID"));
-                objectAttributes.Add(new ObjectAttribute(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509));
-                objectAttributes.Add(new ObjectAttribute(CKA.CKA_TRUSTED, false));
-                objectAttributes.Add(new ObjectAttribute(CKA.CKA_SUBJECT, cert.SubjectDN.GetDerEncoded()));
-                objectAttributes.Add(new ObjectAttribute(CKA.CKA_ID, ckaid));
-                objectAttributes.Add(new ObjectAttribute(CKA.CKA_ISSUER, cert.IssuerDN.GetDerEncoded()));
-                objectAttributes.Add(new ObjectAttribute(CKA.CKA_SERIAL_NUMBER, new DerInteger(cert.SerialNumber).GetDerEncoded()));
-                objectAttributes.Add(new ObjectAttribute(CKA.CKA_VALUE, cert.GetEncoded()));
+                objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE));
+                objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, true));
+                objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_PRIVATE, false));
+                objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_MODIFIABLE, true));
+                objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, companyname + "'s SmartSign ID"));
+                objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509));
+                objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TRUSTED, false));
+                objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SUBJECT, cert.SubjectDN.GetDerEncoded()));
+                objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, ckaid));
+                objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ISSUER, cert.IssuerDN.GetDerEncoded()));
+                objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SERIAL_NUMBER, new DerInteger(cert.SerialNumber).GetDerEncoded()));
+                objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_VALUE, cert.GetEncoded()));
 
                 session.CreateObject(objectAttributes);
 

@@ -184,18 +184,18 @@ namespace ElviZa
                 List<IObjectAttribute> privKeyAttributes = session.GetAttributeValue(privKey, privKeyQueryAttributes);
 
                 List<IObjectAttribute> certificateAttributes = new List<IObjectAttribute>();
-                certificateAttributes.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE));
-                certificateAttributes.Add(new ObjectAttribute(CKA.CKA_TOKEN, true));
-                certificateAttributes.Add(new ObjectAttribute(CKA.CKA_PRIVATE, false));
-                certificateAttributes.Add(new ObjectAttribute(CKA.CKA_MODIFIABLE, true));
-                certificateAttributes.Add(new ObjectAttribute(CKA.CKA_LABEL, privKeyAttributes[0].GetValueAsString()));
-                certificateAttributes.Add(new ObjectAttribute(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509));
-                certificateAttributes.Add(new ObjectAttribute(CKA.CKA_TRUSTED, false));
-                certificateAttributes.Add(new ObjectAttribute(CKA.CKA_SUBJECT, x509Cert.SubjectDN.GetDerEncoded()));
-                certificateAttributes.Add(new ObjectAttribute(CKA.CKA_ID, privKeyAttributes[1].GetValueAsByteArray()));
-                certificateAttributes.Add(new ObjectAttribute(CKA.CKA_ISSUER, x509Cert.IssuerDN.GetDerEncoded()));
-                certificateAttributes.Add(new ObjectAttribute(CKA.CKA_SERIAL_NUMBER, new DerInteger(x509Cert.SerialNumber).GetDerEncoded()));
-                certificateAttributes.Add(new ObjectAttribute(CKA.CKA_VALUE, x509Cert.GetEncoded()));
+                certificateAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE));
+                certificateAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, true));
+                certificateAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_PRIVATE, false));
+                certificateAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_MODIFIABLE, true));
+                certificateAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, privKeyAttributes[0].GetValueAsString()));
+                certificateAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509));
+                certificateAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TRUSTED, false));
+                certificateAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SUBJECT, x509Cert.SubjectDN.GetDerEncoded()));
+                certificateAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, privKeyAttributes[1].GetValueAsByteArray()));
+                certificateAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ISSUER, x509Cert.IssuerDN.GetDerEncoded()));
+                certificateAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SERIAL_NUMBER, new DerInteger(x509Cert.SerialNumber).GetDerEncoded()));
+                certificateAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_VALUE, x509Cert.GetEncoded()));
 
                 return session.CreateObject(certificateAttributes);
             }

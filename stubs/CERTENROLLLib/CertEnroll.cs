@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
@@ -169,7 +170,10 @@ namespace CERTENROLLLib
                     pendingKeys.Remove(modulus);
                 }
                 X509Certificate2 installed = new X509Certificate2(certificate.GetEncoded());
-                installed.PrivateKey = DotNetUtilities.ToRSA((RsaPrivateCrtKeyParameters)keyPair.Private);
+                // The user's store finds a certificate's private key in the key container named by its hash.
+                RSACryptoServiceProvider key = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = installed.Thumbprint });
+                key.ImportParameters(DotNetUtilities.ToRSAParameters((RsaPrivateCrtKeyParameters)keyPair.Private));
+                key.PersistKeyInCsp = true;
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.ReadWrite);
                 store.Add(installed);

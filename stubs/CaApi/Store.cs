@@ -286,12 +286,13 @@ class Store
         return Json(new { token = messageId });
     }
 
-    // Signs the PKCS#10 for the request. PKCS7 and CERTIFICATE carry "0" for a PKCS#10 that fails its check, "1" for
-    // a request the CA may not issue yet, "2" for a request whose customer is unknown.
+    // Signs the PKCS#10 for the request. PKCS7 and CERTIFICATE carry "0" for a PKCS#10 that fails its check or a
+    // token other than the request's, "1" for a request the CA may not issue yet, "2" for an unknown customer.
     string Issue(JsonObject request, string pkcs10, string tokenSerial)
     {
         JsonObject customer = Find("customers", "customerId", S(request, "customerId"));
-        string refusal = customer == null ? "2" : S(request, "status") != "1" ? "1" : null;
+        string refusal = customer == null ? "2" : S(request, "status") != "1" ? "1"
+            : !string.IsNullOrEmpty(tokenSerial) && tokenSerial != S(request, "tokenSerial") ? "0" : null;
         if (refusal != null) return Json(new { PKCS7 = refusal, CERTIFICATE = refusal });
         CertificateAuthority.Issued issued;
         try
@@ -305,7 +306,7 @@ class Store
         List("certs").Add(new JsonObject
         {
             ["serial"] = issued.Serial, ["requestId"] = S(request, "requestId"), ["taxCode"] = S(request, "taxCode"),
-            ["company_name"] = S(request, "company_name"), ["province"] = S(customer, "province"), ["tokenSerial"] = tokenSerial ?? S(request, "tokenSerial"),
+            ["company_name"] = S(request, "company_name"), ["province"] = S(customer, "province"), ["tokenSerial"] = S(request, "tokenSerial"),
             ["validFrom"] = issued.NotBefore.ToString("dd/MM/yyyy HH:mm:ss"), ["validTo"] = issued.NotAfter.ToString("dd/MM/yyyy HH:mm:ss"),
             ["der"] = issued.Certificate, ["pkcs7"] = issued.Pkcs7, ["revoked"] = "false"
         });
@@ -313,7 +314,7 @@ class Store
         List("errors").Add(new JsonObject
         {
             ["uniqueid"] = NewId("ER"), ["requestId"] = S(request, "requestId"), ["taxCode"] = S(request, "taxCode"),
-            ["tokenSerial"] = tokenSerial ?? S(request, "tokenSerial"), ["serial"] = issued.Serial, ["status"] = "0"
+            ["tokenSerial"] = S(request, "tokenSerial"), ["serial"] = issued.Serial, ["status"] = "0"
         });
         return Json(new { PKCS7 = issued.Pkcs7, CERTIFICATE = issued.Certificate, serial = issued.Serial });
     }
