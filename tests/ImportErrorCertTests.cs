@@ -26,8 +26,8 @@ namespace ElviZa.Tests
             GARROTIA_LOGIN.StyleofGen = 1;
             int result = new ImportErrorCert().ImportCertError(Support.Pin, Support.Module, "0312345678", "5439A1F2C0D18E77", issued.Item1.uniqueid, "YC1001", answer);
             Assert.Equal(16, result);
-            string written = System.IO.Path.GetDirectoryName(typeof(ImportErrorCert).Assembly.Location) + "\\CertificationV4.p7b";
-            Assert.Equal(new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<CertInfo>(answer).PKCS7, System.IO.File.ReadAllText(written));
+            string p7b = System.IO.Path.GetDirectoryName(typeof(ImportErrorCert).Assembly.Location) + "\\CertificationV4.p7b";
+            Assert.Equal(new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<CertInfo>(answer).PKCS7, System.IO.File.ReadAllText(p7b));
 
             using (var token = new Token())
             {

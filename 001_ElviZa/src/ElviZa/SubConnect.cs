@@ -32,7 +32,7 @@ namespace ElviZa
             if (isEqual == false)
                 return;
 
-            tokenLogin = "";
+            tokenLogin = Config.tokenIDlogin;
         }
         public void UpdateCertStatusClient(string serialNumber,string pRequestId,string pOTP)
         {
