@@ -47,5 +47,30 @@ namespace ElviZa.Tests
                 Assert.Null(ImportErrorCert.ImportCertificate2(token.Session, System.Convert.FromBase64String(leaf)));
             Assert.Equal(3, new ImportErrorCert().ImportCertError("99999999", Support.Module, "0100112233", "0C1D2E3F40516273", "ER00000", "YC1002", ""));
         }
+        // A server whose time is an hour off: the check shows a dialog, and whatever it is answered, refuses (15).
+        [Fact]
+        public void ImportCertError_RefusesWhenTheServerTimeIsFarFromThePcs()
+        {
+            var listener = new System.Net.HttpListener();
+            string link = "http://127.0.0.1:" + new System.Random().Next(20000, 30000);
+            listener.Prefixes.Add(link + "/");
+            listener.Start();
+            new System.Threading.Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    var context = listener.GetContext();
+                    byte[] answer = System.Text.Encoding.UTF8.GetBytes(System.DateTime.UtcNow.AddHours(8).ToString("yyyy-MM-dd HH:mm:ss"));
+                    context.Response.OutputStream.Write(answer, 0, answer.Length);
+                    context.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+            Config.linkAPI = link;
+            int result = 0;
+            string[] dialogs = Support.ClosingDialogs(() => result = new ImportErrorCert().ImportCertError(Support.Pin, Support.Module, "0312345678", "5439A1F2C0D18E77", "ER00000", "YC1001", ""));
+            listener.Close();
+            Assert.Equal(15, result);
+            Assert.NotEmpty(dialogs);
+        }
     }
 }
