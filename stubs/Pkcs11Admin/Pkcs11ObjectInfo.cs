@@ -4,9 +4,9 @@ using Net.Pkcs11Interop.HighLevelAPI;
 
 namespace Net.Pkcs11Admin
 {
-    public class Pkcs11KeyInfo
+    public abstract class Pkcs11ObjectInfo
     {
-        public Pkcs11KeyInfo(IObjectHandle objectHandle, List<IObjectAttribute> objectAttributes, ulong? storageSize)
+        protected Pkcs11ObjectInfo(IObjectHandle objectHandle, List<IObjectAttribute> objectAttributes, ulong? storageSize)
         {
             ObjectHandle = objectHandle;
             ObjectAttributes = objectAttributes;
@@ -17,28 +17,29 @@ namespace Net.Pkcs11Admin
         public List<IObjectAttribute> ObjectAttributes { get; }
         public ulong? StorageSize { get; }
         public bool CkaPrivate { get; set; }
-        public ulong CkaClass { get; set; }
-        public ulong CkaKeyType { get; set; }
         public string CkaLabel { get; set; }
         public byte[] CkaId { get; set; }
     }
 
-    public class Pkcs11CertificateInfo
+    public class Pkcs11KeyInfo : Pkcs11ObjectInfo
     {
-        public Pkcs11CertificateInfo(IObjectHandle objectHandle, List<IObjectAttribute> objectAttributes, ulong? storageSize)
+        public Pkcs11KeyInfo(IObjectHandle objectHandle, List<IObjectAttribute> objectAttributes, ulong? storageSize)
+            : base(objectHandle, objectAttributes, storageSize)
         {
-            ObjectHandle = objectHandle;
-            ObjectAttributes = objectAttributes;
-            StorageSize = storageSize;
         }
 
-        public IObjectHandle ObjectHandle { get; }
-        public List<IObjectAttribute> ObjectAttributes { get; }
-        public ulong? StorageSize { get; }
-        public bool CkaPrivate { get; set; }
+        public ulong CkaClass { get; set; }
+        public ulong CkaKeyType { get; set; }
+    }
+
+    public class Pkcs11CertificateInfo : Pkcs11ObjectInfo
+    {
+        public Pkcs11CertificateInfo(IObjectHandle objectHandle, List<IObjectAttribute> objectAttributes, ulong? storageSize)
+            : base(objectHandle, objectAttributes, storageSize)
+        {
+        }
+
         public ulong CkaCertificateType { get; set; }
-        public string CkaLabel { get; set; }
-        public byte[] CkaId { get; set; }
         public byte[] CkaValue { get; set; }
     }
 }
