@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using ElviZa.Class;
 using Microsoft.Win32;
@@ -70,6 +71,23 @@ namespace ElviZa.Tests
         }
 
         [Fact]
+        public void UTCToGMT7_AnswersGmt7OnAPcInAnotherTimeZone()
+        {
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", ":/usr/share/zoneinfo/Europe/Berlin");
+            CultureInfo.CurrentCulture.ClearCachedData();
+            try
+            {
+                Assert.Equal(new DateTime(2026, 3, 9, 8, 30, 0), new TimeUtil().UTCToGMT7(new DateTime(2026, 3, 9, 1, 30, 0, DateTimeKind.Utc)));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                CultureInfo.CurrentCulture.ClearCachedData();
+            }
+        }
+
+        [Fact]
         public void GetTimeNow_FallsBackToThePcsClockWhenTheServerIsUnreachable()
         {
             Support.StartCaApi();
@@ -107,9 +125,10 @@ namespace ElviZa.Tests
     public class MyObjectTests
     {
         [Fact]
-        public void SayHello_RaisesOnUpdateStringWithTheName()
+        public void SayHello_RaisesOnUpdateStringWithTheName_AndNeedsNoHandler()
         {
             var activeX = new MyObject();
+            ((IActiveX)activeX).SayHello("Nguyen Van An");
             string said = null;
             activeX.OnUpdateString += data => said = data;
             ((IActiveX)activeX).SayHello("Nguyen Van An");

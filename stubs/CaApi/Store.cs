@@ -73,7 +73,7 @@ class Store
                 return Json(Array(Where("errors", e => S(e, "status") != "2" && S(e, "taxCode") == S(body, "userid") && S(e, "tokenSerial") == S(body, "requestid"))));
             case "getlisterrorapprovebyuser":
                 if ((code = CheckLogin(body, out login)) != null) return code;
-                return Json(Array(Where("requests", r => S(r, "agent") == S(login, "taxCode")
+                return Json(Array(Where("requests", r => S(r, "agent") == S(body, "userid")
                     && Where("errors", e => S(e, "requestId") == S(r, "requestId") && S(e, "status") != "2").Any())));
             case "GetRequestStatus":
                 if ((code = CheckLogin(body, out login)) != null) return code;

@@ -116,7 +116,7 @@ namespace ElviZa
             string apiName = "getlisterrorapprovebyuser";
             string argument = new JavaScriptSerializer().Serialize(new
             {
-                userid = user.token,
+                userid = user.taxCode,
                 token = user.token
             });
             string jsonReturn = GetFromAPI.GetDataFromApiWeb(apiName, argument);
@@ -404,6 +404,11 @@ namespace ElviZa
             });
             string result = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
 
+            switch (result)
+            {
+                case "-2":
+                    throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
+            }
         }
 
         public bool CheckExistOTP(string pStrOTP)
@@ -530,7 +535,7 @@ namespace ElviZa
                     if (result == "")
                     {
                         result = "";
-                        new KeyNotFoundException("Không tìm thấy yêu cầu!");
+                        throw new KeyNotFoundException("Không tìm thấy yêu cầu!");
                     }
                     break;
             }
@@ -561,7 +566,7 @@ namespace ElviZa
                     if (result == "")
                     {
                         result = "";
-                        new KeyNotFoundException("Không tìm thấy yêu cầu!");
+                        throw new KeyNotFoundException("Không tìm thấy yêu cầu!");
                     }
                     break;
             }
@@ -605,7 +610,7 @@ namespace ElviZa
                     if (result == "[]")
                     {
                         result = "";
-                        new KeyNotFoundException("Không tìm thấy yêu cầu!");
+                        throw new KeyNotFoundException("Không tìm thấy yêu cầu!");
                     }
                     break;
             }
@@ -639,7 +644,7 @@ namespace ElviZa
                     if (resultReturn == "[]")
                     {
                         resultReturn = "";
-                        new KeyNotFoundException("Không tìm thấy yêu cầu!");
+                        throw new KeyNotFoundException("Không tìm thấy yêu cầu!");
                     }
                     else
                     {
@@ -701,9 +706,9 @@ namespace ElviZa
                         return "0";
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                throw new Exception("Có lỗi trong quá trình lấy CTS trên CA");
+                throw new Exception("Có lỗi trong quá trình lấy CTS trên CA", ex);
             }
         }
 
@@ -747,9 +752,9 @@ namespace ElviZa
                         return "0";
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                throw new Exception("Có lỗi trong quá trình lấy CTS trên CA");
+                throw new Exception("Có lỗi trong quá trình lấy CTS trên CA", ex);
             }
         }
         
@@ -893,7 +898,7 @@ namespace ElviZa
                         if (result == "[]")
                         {
                             result = "";
-                            new KeyNotFoundException("Không tìm thấy yêu cầu!");
+                            throw new KeyNotFoundException("Không tìm thấy yêu cầu!");
                         }
                         JavaScriptSerializer js1 = new JavaScriptSerializer();
 
@@ -903,9 +908,9 @@ namespace ElviZa
                         return "0";
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                throw new Exception("Có lỗi trong quá trình lấy CTS trên CA");
+                throw new Exception("Có lỗi trong quá trình lấy CTS trên CA", ex);
             }
         }
 

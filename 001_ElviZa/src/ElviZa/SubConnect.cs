@@ -607,7 +607,7 @@ namespace ElviZa
                         if (respone == "")
                 {
                     respone = "";
-                    new System.Collections.Generic.KeyNotFoundException("Không tìm thấy yêu cầu!");
+                    throw new System.Collections.Generic.KeyNotFoundException("Không tìm thấy yêu cầu!");
                 }
                         
                 
@@ -634,7 +634,7 @@ namespace ElviZa
                         if (respone == "")
             {
                 respone = "";
-                new System.Collections.Generic.KeyNotFoundException("Không tìm thấy yêu cầu!");
+                throw new System.Collections.Generic.KeyNotFoundException("Không tìm thấy yêu cầu!");
             }
 
 
@@ -666,7 +666,7 @@ namespace ElviZa
             if (respone == "")
             {
                 respone = "";
-                new System.Collections.Generic.KeyNotFoundException("Không tìm thấy yêu cầu!");
+                throw new System.Collections.Generic.KeyNotFoundException("Không tìm thấy yêu cầu!");
             }
 
             return respone;
@@ -721,7 +721,7 @@ namespace ElviZa
                 if (re == "")
             {
                 re = null;
-                new System.Collections.Generic.KeyNotFoundException("Không tìm thấy yêu cầu!");
+                throw new System.Collections.Generic.KeyNotFoundException("Không tìm thấy yêu cầu!");
             }
 
             return re;
@@ -833,9 +833,9 @@ namespace ElviZa
                 return "0";
 
             }
-            catch(Exception)
+            catch(Exception ex)
             {
-                throw new Exception("Có lỗi trong quá trình lấy CTS trên CA");
+                throw new Exception("Có lỗi trong quá trình lấy CTS trên CA", ex);
             }
         }
 

@@ -16,7 +16,7 @@ namespace ElviZa.Class
         [ComVisible(true)]
         public void SayHello(string who)
         {
-            OnUpdateString(who);
+            OnUpdateString?.Invoke(who);
         }
 
         public delegate void OnContextChangeHandler(String data);

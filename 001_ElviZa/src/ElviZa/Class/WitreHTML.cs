@@ -107,7 +107,7 @@ namespace ElviZa.Class
                                 </script>
                             </head>
 
-                            <body style='font-family: ' Times New Roman''>
+                            <body style='font-family: ""Times New Roman""'>
                                 <object id='objCertEnrollClassFactory' classid='clsid:884e2049-217d-11da-b2a4-000e7bbb2b09'></object>
                                 <table border='0' cellspacing='0' cellpadding='0'
                                     style='width:auto;margin: auto; display: flex;justify-content:center;align-items: center;text-align: center;'>
@@ -152,8 +152,8 @@ namespace ElviZa.Class
                                 </table>
                             </body>
                             </html>";
-            txtFile = txtFile.Replace(" / ", "\\").Replace("\\", "\\\\");
-            content = content.Replace("strProviderName", EscapeJsString(providerName)).Replace("txtFile", txtFile);
+            txtFile = txtFile.Replace(" / ", "\\");
+            content = content.Replace("strProviderName", EscapeJsString(providerName)).Replace("txtFile", EscapeJsString(txtFile));
             System.IO.File.WriteAllText(currentActiveDirectory + "/PKCS10.html", content);
         }
 
@@ -203,7 +203,7 @@ namespace ElviZa.Class
                                 </script>
                             </head>
 
-                            <body style='font-family: ' Times New Roman''>
+                            <body style='font-family: ""Times New Roman""'>
                                 <object id='objCertEnrollClassFactory' classid='clsid:884e2049-217d-11da-b2a4-000e7bbb2b09'></object>
                                 <table border='0' cellspacing='0' cellpadding='0'
                                     style='width:auto;margin: auto; display: flex;justify-content:center;align-items: center;text-align: center;'>
@@ -248,9 +248,9 @@ namespace ElviZa.Class
                             </body>
 
                             </html>";
-            txtFile = txtFile.Replace("/", "\\").Replace("\\", "\\\\");
+            txtFile = txtFile.Replace("/", "\\");
             
-            content = content.Replace("strPKCS7FORWEB", EscapeJsString(strPKCS7)).Replace("txtFile", txtFile);
+            content = content.Replace("strPKCS7FORWEB", EscapeJsString(strPKCS7)).Replace("txtFile", EscapeJsString(txtFile));
             System.IO.File.WriteAllText(currentActiveDirectory + "/PKCS7.html", content);            
         }
     }
