@@ -13,7 +13,7 @@ namespace ElviZa.Tests
             Support.NewToken();
         }
 
-        // Under Mono the leaf cannot be taken from the CA's PKCS#7, so each poll fails and says so in a dialog.
+        // Under Mono the leaf cannot be taken from the CA's PKCS#7, so the poll fails, says so in a dialog, and no certificate is written.
         [Fact]
         public void GenerateKeyPairV4_MakesTheKeyPairSendsItsRequestAndPollsTheCa()
         {
@@ -22,13 +22,14 @@ namespace ElviZa.Tests
                 .GenerateKeyPairV4(Support.Pin, Support.Module, "Song Hong", "0100112233", "0C1D2E3F40516273", "YC1002", ""));
 
             Assert.Contains(dialogs, d => d.StartsWith("Thông báo"));
+            Assert.Equal(8, result);
             using (var token = new Token())
             {
                 var key = token.Objects(CKO.CKO_PRIVATE_KEY).Single();
                 Assert.Equal("Song Hong's PrivateKey", key.Item1);
                 Assert.NotNull(Issued.ForKey("0100112233", "0C1D2E3F40516273", "YC1002", key.Item2));
+                Assert.Empty(token.Objects(CKO.CKO_CERTIFICATE));
             }
-            Console.WriteLine("V4 result " + result + " dialogs " + dialogs.Length);
         }
 
         [Fact]

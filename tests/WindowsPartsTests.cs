@@ -142,6 +142,7 @@ namespace ElviZa.Tests
         public void GetDllForVersion_MatchesTheVersionWithoutCase_AndKnowsNoOther()
         {
             Assert.Equal("Garrotia-CAv5.dll", TokenVersion.GetDllForVersion("Garrotia-CA CSP v5.0"));
+            Assert.Equal("Garrotia-CAv4.dll", TokenVersion.GetDllForVersion("Garrotia-CA CSP v4.0"));
             Assert.True(TokenVersion.TokenExists("GARROTIA-CA CSP V3.0"));
             Assert.Null(TokenVersion.GetDllForVersion("Garrotia-CA CSP v9.0"));
             Assert.False(TokenVersion.TokenExists("Garrotia-CA CSP v9.0"));

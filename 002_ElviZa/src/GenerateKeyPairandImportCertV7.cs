@@ -111,6 +111,7 @@ namespace ElviZa
                                 CkaLabel = attributes[3].GetValueAsString(),
                                 CkaId = attributes[4].GetValueAsByteArray()
                             };
+                            _pubKeyInfo = new Pkcs11KeyInfo(publicKeyHandle, list, ReadObjectSize(iSession, publicKeyHandle));
                             string csrData = null;
                             byte[] _csrBytes = null;
                             if (dnEntriesInput == null)
@@ -217,12 +218,16 @@ namespace ElviZa
                                 string findString = tokenHandle.CreateRequest(tokenType);
                                 if (findString.Length <= 50)
                                 {
-                                    result = 1;
+                                    result = 7;
                                     return result;
                                 }
                                 string text9 = mainConnect2.CreateCertforException(findString, _requestid, _tokenserial, pCertold);
                                 uniqueIDV7 = text9;
-                                tokenHandle.InstantCer(text9);
+                                if (tokenHandle.InstantCer(text9) != "1")
+                                {
+                                    result = 2;
+                                    return result;
+                                }
                                 mainConnect2.DeleteErrorv2(_requestid);
                                 ModelError.Getlogmessage(1);
                                 result = 1;

@@ -137,6 +137,7 @@ namespace ElviZa
                                 CkaLabel = publicKeyAttributeValues[3].GetValueAsString(),
                                 CkaId = publicKeyAttributeValues[4].GetValueAsByteArray()
                             };
+                            _pubKeyInfo = new Pkcs11KeyInfo(publicKeyHandle, pubKeyAttributes, ReadObjectSize(session, publicKeyHandle));
 
 
                             //PKCS10
@@ -255,8 +256,9 @@ namespace ElviZa
                                     {
                                         System.Windows.Forms.Application.DoEvents();
                                     }
+                                    myTimer.Tick -= WriteCertToToken;
                                 }
-                                result = 1;
+                                result = p10.Length <= 50 ? 7 : Config.msgErrorCreateToken == "" ? 1 : 2;
                                 return result;
                             }
                             catch (Exception mess)
@@ -288,7 +290,7 @@ namespace ElviZa
                 result = 6;
                 return result;  // return 6: Loi khong tao Duoc PKCS10 tren client
             }
-            if (pkcs10 == "")
+            if (pkcs10.Length <= 50)
             {
                 wbconnect.AddLogGenCertError("Lỗi không tạo được PKCS10 bằng App", _taxCode, _tokenSerial, "3", "APP Đại lý V4 - 2025", "7");
                 result = 7;
@@ -317,13 +319,20 @@ namespace ElviZa
                 Config.msgErrorCreateToken = "";
                 alarmCounter = 1;
                 exitFlag = false;
-                myTimer.Tick += new EventHandler((s, e) => WriteCertToTokenV4WithRequestId(s, e, messageID, _requestId, _tokenSerial));
+                EventHandler tick = (s, e) => WriteCertToTokenV4WithRequestId(s, e, messageID, _requestId, _tokenSerial);
+                myTimer.Tick += tick;
                 myTimer.Interval = 2000;
                 myTimer.Start();
                 maxCounter = (60 * 1000) / myTimer.Interval;
                 while (exitFlag == false)
                 {
                     System.Windows.Forms.Application.DoEvents();
+                }
+                myTimer.Tick -= tick;
+                if (!File.Exists(directory + @"NewCertificationV4.cer"))
+                {
+                    result = 8;
+                    return result;  // return 8: the CA's certificate did not come
                 }
                 return result;
             }
@@ -400,8 +409,8 @@ namespace ElviZa
                 {
                     cGlobal.writeLog(exe, path);
                     alarmCounter += 1;
-                    myTimer.Enabled = true;
                     MessageBox.Show("Lỗi trong quá trình ghi CTS vào Token", "Thông báo", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    myTimer.Enabled = true;
                 }
             }
         }
@@ -501,22 +510,24 @@ namespace ElviZa
                         if (writetoTokenResult == "")   //failed to ins tall
                         {
                             wbconnect.AddLogGenCertError("Lỗi ghi CTS vào Token bằng App", taxcodev4, tokenserialv4, "6", "APP Đại lý V4 - 2025", "9");
-                            ModelError.GetDetailMessage(5);
+                            Config.msgErrorCreateToken = ModelError.GetDetailMessage(5);
                         }
                         else if (writetoTokenResult == "1") //install successfully
                         {
                             wbconnect.DeleteError(requestIDV4, uniqueIDV4);//tức là đã thành công    
-                            ModelError.GetDetailMessage(1);
+                            ModelError.Getlogmessage(1);
                         }
                         else
                         {
-                            ModelError.GetDetailMessage(36);
+                            Config.msgErrorCreateToken = ModelError.GetDetailMessage(36);
                         }
                     }
 
                 }
-                catch (Exception)
+                catch (Exception exe)
                 {
+                    cGlobal.writeLog(exe, path);
+                    Config.msgErrorCreateToken = ModelError.GetDetailMessage(5);
                     alarmCounter += 1;
                     myTimer.Enabled = true;
                 }

@@ -29,7 +29,7 @@ namespace ElviZa
            {
                new TokenVersion("Garrotia-CA CSP v2.0", "Garrotia-CAv2.dll"),
                new TokenVersion("Garrotia-CA CSP v3.0", "Garrotia-CAv3.dll"),
-               new TokenVersion("Garrotia-CA CSP V1.0", "Garrotia-CAv4.dll"),
+               new TokenVersion("Garrotia-CA CSP V4.0", "Garrotia-CAv4.dll"),
                new TokenVersion("GARROTIA-CA CSP V5.0", "Garrotia-CAv5.dll"),
                new TokenVersion("Garrotia-CA CSP v6.0", "Garrotia-CAv6.dll")
 

@@ -31,7 +31,6 @@ namespace Net.Pkcs11Admin
             _slot = slot;
         }
 
-        // Without a public key info, the public key is read from the private key's modulus and exponent.
         public void GenerateCsr(Pkcs11KeyInfo privKeyInfo, Pkcs11KeyInfo pubKeyInfo, DnEntry[] subjectDn, HashAlgorithm hashAlgorithm, out string subject, out byte[] csr)
         {
             Asn1EncodableVector rdns = new Asn1EncodableVector();
@@ -42,8 +41,7 @@ namespace Net.Pkcs11Admin
 
             using (ISession session = _slot.OpenSession(SessionType.ReadOnly))
             {
-                IObjectHandle keyHandle = (pubKeyInfo ?? privKeyInfo).ObjectHandle;
-                List<IObjectAttribute> key = session.GetAttributeValue(keyHandle, new List<CKA> { CKA.CKA_MODULUS, CKA.CKA_PUBLIC_EXPONENT });
+                List<IObjectAttribute> key = session.GetAttributeValue(pubKeyInfo.ObjectHandle, new List<CKA> { CKA.CKA_MODULUS, CKA.CKA_PUBLIC_EXPONENT });
                 RsaPublicKeyStructure rsaKey = new RsaPublicKeyStructure(new BigInteger(1, key[0].GetValueAsByteArray()), new BigInteger(1, key[1].GetValueAsByteArray()));
                 SubjectPublicKeyInfo publicKey = new SubjectPublicKeyInfo(new AlgorithmIdentifier(PkcsObjectIdentifiers.RsaEncryption, DerNull.Instance), rsaKey);
 
