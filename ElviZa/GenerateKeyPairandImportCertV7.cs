@@ -63,55 +63,55 @@ namespace ElviZa
                 using (IPkcs11Library pkcs11Library = Settings.Factories.Pkcs11LibraryFactory.LoadPkcs11Library(Settings.Factories, librarydll, Settings.AppType))
                 {
                     ISlot usableSlot = Helpers.GetUsableSlot(pkcs11Library);
-                    using (ISession iSession = usableSlot.OpenSession(SessionType.ReadWrite))
+                    using (ISession session = usableSlot.OpenSession(SessionType.ReadWrite))
                     {
                         try
                         {
-                            iSession.Login(CKU.CKU_USER, tokenpassword);
-                            byte[] ckaid = iSession.GenerateRandom(40);
-                            List<IObjectAttribute> list = new List<IObjectAttribute>();
-                            list.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, value: true));
-                            list.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_PRIVATE, value: false));
-                            list.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, companyname + "'s PublicKey"));
-                            list.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, ckaid));
-                            list.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_ENCRYPT, value: true));
-                            list.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_VERIFY, value: true));
-                            list.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_VERIFY_RECOVER, value: true));
-                            list.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_WRAP, value: true));
-                            list.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_MODULUS_BITS, 2048uL));
-                            list.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_PUBLIC_EXPONENT, new byte[3] { 1, 0, 1 }));
-                            List<IObjectAttribute> list2 = new List<IObjectAttribute>();
-                            list2.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, value: true));
-                            list2.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_PRIVATE, value: true));
-                            list2.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, companyname + "'s PrivateKey"));
-                            list2.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, ckaid));
-                            list2.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_SENSITIVE, value: true));
-                            list2.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_DECRYPT, value: true));
-                            list2.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_SIGN, value: true));
-                            list2.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_SIGN_RECOVER, value: true));
-                            list2.Add(iSession.Factories.ObjectAttributeFactory.Create(CKA.CKA_UNWRAP, value: true));
-                            IMechanism mechanism = iSession.Factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS_KEY_PAIR_GEN);
+                            session.Login(CKU.CKU_USER, tokenpassword);
+                            byte[] ckaid = session.GenerateRandom(40);
+                            List<IObjectAttribute> pubKeyAttributes = new List<IObjectAttribute>();
+                            pubKeyAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, value: true));
+                            pubKeyAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_PRIVATE, value: false));
+                            pubKeyAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, companyname + "'s PublicKey"));
+                            pubKeyAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, ckaid));
+                            pubKeyAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ENCRYPT, value: true));
+                            pubKeyAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_VERIFY, value: true));
+                            pubKeyAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_VERIFY_RECOVER, value: true));
+                            pubKeyAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_WRAP, value: true));
+                            pubKeyAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_MODULUS_BITS, 2048uL));
+                            pubKeyAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_PUBLIC_EXPONENT, new byte[3] { 1, 0, 1 }));
+                            List<IObjectAttribute> privKeyAttributes = new List<IObjectAttribute>();
+                            privKeyAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, value: true));
+                            privKeyAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_PRIVATE, value: true));
+                            privKeyAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, companyname + "'s PrivateKey"));
+                            privKeyAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, ckaid));
+                            privKeyAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SENSITIVE, value: true));
+                            privKeyAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_DECRYPT, value: true));
+                            privKeyAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SIGN, value: true));
+                            privKeyAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SIGN_RECOVER, value: true));
+                            privKeyAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_UNWRAP, value: true));
+                            IMechanism mechanism = session.Factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS_KEY_PAIR_GEN);
                             IObjectHandle publicKeyHandle = null;
                             IObjectHandle privateKeyHandle = null;
-                            iSession.GenerateKeyPair(mechanism, list, list2, out publicKeyHandle, out privateKeyHandle);
-                            Pkcs11KeyInfo pkcs11KeyInfo = null;
-                            List<ulong> list3 = new List<ulong>();
-                            list3.Add((ulong)CKA.CKA_PRIVATE);
-                            list3.Add((ulong)CKA.CKA_CLASS);
-                            list3.Add((ulong)CKA.CKA_KEY_TYPE);
-                            list3.Add((ulong)CKA.CKA_LABEL);
-                            list3.Add((ulong)CKA.CKA_ID);
-                            List<IObjectAttribute> attributes = iSession.GetAttributeValue(privateKeyHandle, list3);
-                            ulong? num = ReadObjectSize(iSession, privateKeyHandle);
-                            pkcs11KeyInfo = new Pkcs11KeyInfo(privateKeyHandle, list2, num)
+                            session.GenerateKeyPair(mechanism, pubKeyAttributes, privKeyAttributes, out publicKeyHandle, out privateKeyHandle);
+                            Pkcs11KeyInfo privateKeyInfo = null;
+                            List<ulong> attributes = new List<ulong>();
+                            attributes.Add((ulong)CKA.CKA_PRIVATE);
+                            attributes.Add((ulong)CKA.CKA_CLASS);
+                            attributes.Add((ulong)CKA.CKA_KEY_TYPE);
+                            attributes.Add((ulong)CKA.CKA_LABEL);
+                            attributes.Add((ulong)CKA.CKA_ID);
+                            List<IObjectAttribute> privateKeyAttributeValues = session.GetAttributeValue(privateKeyHandle, attributes);
+                            ulong? objectSize = ReadObjectSize(session, privateKeyHandle);
+                            privateKeyInfo = new Pkcs11KeyInfo(privateKeyHandle, privKeyAttributes, objectSize)
                             {
-                                CkaPrivate = attributes[0].GetValueAsBool(),
-                                CkaClass = attributes[1].GetValueAsUlong(),
-                                CkaKeyType = attributes[2].GetValueAsUlong(),
-                                CkaLabel = attributes[3].GetValueAsString(),
-                                CkaId = attributes[4].GetValueAsByteArray()
+                                CkaPrivate = privateKeyAttributeValues[0].GetValueAsBool(),
+                                CkaClass = privateKeyAttributeValues[1].GetValueAsUlong(),
+                                CkaKeyType = privateKeyAttributeValues[2].GetValueAsUlong(),
+                                CkaLabel = privateKeyAttributeValues[3].GetValueAsString(),
+                                CkaId = privateKeyAttributeValues[4].GetValueAsByteArray()
                             };
-                            _pubKeyInfo = new Pkcs11KeyInfo(publicKeyHandle, list, ReadObjectSize(iSession, publicKeyHandle));
+                            _pubKeyInfo = new Pkcs11KeyInfo(publicKeyHandle, pubKeyAttributes, ReadObjectSize(session, publicKeyHandle));
                             string csrData = null;
                             byte[] _csrBytes = null;
                             if (dnEntriesInput == null)
@@ -124,11 +124,11 @@ namespace ElviZa
                                 }, "6AEK347fw8vWE424") };
                             }
                             _pkcs11Slot = new Pkcs11Slot(usableSlot);
-                            _pkcs11Slot.GenerateCsr(pkcs11KeyInfo, _pubKeyInfo, dnEntriesInput, HashAlgorithm.SHA256, out csrData, out _csrBytes);
-                            string item = Convert.ToBase64String(_csrBytes, 0, _csrBytes.Length);
+                            _pkcs11Slot.GenerateCsr(privateKeyInfo, _pubKeyInfo, dnEntriesInput, HashAlgorithm.SHA256, out csrData, out _csrBytes);
+                            string pkcs10 = Convert.ToBase64String(_csrBytes, 0, _csrBytes.Length);
                             MainConnect mainConnect = new MainConnect(makeSecureString(), Config.tokenIDlogin);
                             var type = "PKCS7";
-                            string data = mainConnect.CreateCert(item, _requestid, _tokenserial, oldSerialNumber, type);
+                            string data = mainConnect.CreateCert(pkcs10, _requestid, _tokenserial, oldSerialNumber, type);
                             if(data == "0")
                             {
                                 mainConnect.AddLogGenCertError("Lỗi trong quá trình lấy PKCS7 từ CA", _taxcode, _tokenserial, "6", "APP Đại lý V4 - 2028", "9");
@@ -147,11 +147,10 @@ namespace ElviZa
                                 result = 10;
                                 return result;
                             }
-                            var strcer = data;
                             byte[] bytesCert = null;
                             if (type == "PKCS7")
                             {
-                                System.IO.File.WriteAllText(this.directory + "CertificationV4.p7b", strcer);
+                                System.IO.File.WriteAllText(this.directory + "CertificationV4.p7b", data);
                                 var certFileName = this.directory + "CertificationV4.p7b";
                                 var certPwd = "12345678";
                                 var certCollection = new X509Certificate2Collection();
@@ -162,9 +161,9 @@ namespace ElviZa
                             }
                             else
                             {
-                                bytesCert = Convert.FromBase64String(strcer);
+                                bytesCert = Convert.FromBase64String(data);
                             }
-                            if (!ImportCertificate(iSession, bytesCert, ckaid, companyname))
+                            if (!ImportCertificate(session, bytesCert, ckaid, companyname))
                             {
                                 new MainConnect(makeSecureString(), Config.tokenIDlogin).AddLogGenCertError("Lỗi ghi CTS vào Token bằng App", _taxcode, _tokenserial, "6", "APP Đại lý V4 - 2028", "9");
                                 var pCertpath = this.directory + "NewCertificationV4.cer";
@@ -174,7 +173,7 @@ namespace ElviZa
                                     System.IO.File.Delete(pCertpath);
                                     System.IO.File.Delete(pCertpath1);
                                 }
-                                iSession.Logout();
+                                session.Logout();
                                 result = 2;
                                 return result;
                             }
@@ -186,7 +185,7 @@ namespace ElviZa
                                 System.IO.File.Delete(pCertpath2);
                                 System.IO.File.Delete(pCertpath3);
                             }
-                            iSession.Logout();
+                            session.Logout();
                             result = 1;
                             return result;
                         }
@@ -212,23 +211,23 @@ namespace ElviZa
                             }
                             try
                             {
-                                MainConnect mainConnect2 = new MainConnect(makeSecureString(), Config.tokenIDlogin);
-                                mainConnect2.AddLogGenCertError("Lỗi không tạo được cặp khóa trên APP đại lý", _taxcode, _tokenserial, "6", "APP Đại lý V4 - 2028", "7");
-                                string tokenType = mainConnect2.GetTokenVersion(_tokenserial);
-                                string findString = tokenHandle.CreateRequest(tokenType);
-                                if (findString.Length <= 50)
+                                MainConnect mainConnect = new MainConnect(makeSecureString(), Config.tokenIDlogin);
+                                mainConnect.AddLogGenCertError("Lỗi không tạo được cặp khóa trên APP đại lý", _taxcode, _tokenserial, "6", "APP Đại lý V4 - 2028", "7");
+                                string tokenType = mainConnect.GetTokenVersion(_tokenserial);
+                                string p10 = tokenHandle.CreateRequest(tokenType);
+                                if (p10.Length <= 50)
                                 {
                                     result = 7;
                                     return result;
                                 }
-                                string text9 = mainConnect2.CreateCertforException(findString, _requestid, _tokenserial, pCertold);
-                                uniqueIDV7 = text9;
-                                if (tokenHandle.InstantCer(text9) != "1")
+                                string certificate = mainConnect.CreateCertforException(p10, _requestid, _tokenserial, pCertold);
+                                uniqueIDV7 = certificate;
+                                if (tokenHandle.InstantCer(certificate) != "1")
                                 {
                                     result = 2;
                                     return result;
                                 }
-                                mainConnect2.DeleteErrorv2(_requestid);
+                                mainConnect.DeleteErrorv2(_requestid);
                                 ModelError.Getlogmessage(1);
                                 result = 1;
                                 return result;
@@ -252,20 +251,20 @@ namespace ElviZa
             try
             {
                 Org.BouncyCastle.X509.X509Certificate x509Certificate = new X509CertificateParser().ReadCertificate(fileContent);
-                List<IObjectAttribute> list = new List<IObjectAttribute>();
-                list.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE));
-                list.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, true));
-                list.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_PRIVATE, false));
-                list.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_MODIFIABLE, true));
-                list.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, companyname + "'s SmartSign ID"));
-                list.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509));
-                list.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TRUSTED, false));
-                list.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SUBJECT, x509Certificate.SubjectDN.GetDerEncoded()));
-                list.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, ckaid));
-                list.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ISSUER, x509Certificate.IssuerDN.GetDerEncoded()));
-                list.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SERIAL_NUMBER, new DerInteger(x509Certificate.SerialNumber).GetDerEncoded()));
-                list.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_VALUE, x509Certificate.GetEncoded()));
-                session.CreateObject(list);
+                List<IObjectAttribute> objectAttributes = new List<IObjectAttribute>();
+                objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE));
+                objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, true));
+                objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_PRIVATE, false));
+                objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_MODIFIABLE, true));
+                objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, companyname + "'s SmartSign ID"));
+                objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509));
+                objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TRUSTED, false));
+                objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SUBJECT, x509Certificate.SubjectDN.GetDerEncoded()));
+                objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, ckaid));
+                objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ISSUER, x509Certificate.IssuerDN.GetDerEncoded()));
+                objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SERIAL_NUMBER, new DerInteger(x509Certificate.SerialNumber).GetDerEncoded()));
+                objectAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_VALUE, x509Certificate.GetEncoded()));
+                session.CreateObject(objectAttributes);
                 return true;
             }
             catch (Exception)

@@ -115,7 +115,7 @@ namespace ElviZa
                             session.GenerateKeyPair(mechanism, pubKeyAttributes, privKeyAttributes,
                                     out publicKeyHandle, out privateKeyHandle);
 
-                            Pkcs11KeyInfo publicKeyInfo = null;
+                            Pkcs11KeyInfo privateKeyInfo = null;
 
                             List<ulong> attributes = new List<ulong>();
 
@@ -126,16 +126,16 @@ namespace ElviZa
                             attributes.Add((ulong)CKA.CKA_ID);
 
 
-                            List<IObjectAttribute> publicKeyAttributeValues = session.GetAttributeValue(privateKeyHandle, attributes);
+                            List<IObjectAttribute> privateKeyAttributeValues = session.GetAttributeValue(privateKeyHandle, attributes);
                             ulong? objectSize = ReadObjectSize(session, privateKeyHandle);
 
-                            publicKeyInfo = new Pkcs11KeyInfo(privateKeyHandle, privKeyAttributes, objectSize)
+                            privateKeyInfo = new Pkcs11KeyInfo(privateKeyHandle, privKeyAttributes, objectSize)
                             {
-                                CkaPrivate = publicKeyAttributeValues[0].GetValueAsBool(),
-                                CkaClass = publicKeyAttributeValues[1].GetValueAsUlong(),
-                                CkaKeyType = publicKeyAttributeValues[2].GetValueAsUlong(),
-                                CkaLabel = publicKeyAttributeValues[3].GetValueAsString(),
-                                CkaId = publicKeyAttributeValues[4].GetValueAsByteArray()
+                                CkaPrivate = privateKeyAttributeValues[0].GetValueAsBool(),
+                                CkaClass = privateKeyAttributeValues[1].GetValueAsUlong(),
+                                CkaKeyType = privateKeyAttributeValues[2].GetValueAsUlong(),
+                                CkaLabel = privateKeyAttributeValues[3].GetValueAsString(),
+                                CkaId = privateKeyAttributeValues[4].GetValueAsByteArray()
                             };
                             _pubKeyInfo = new Pkcs11KeyInfo(publicKeyHandle, pubKeyAttributes, ReadObjectSize(session, publicKeyHandle));
 
@@ -155,7 +155,7 @@ namespace ElviZa
                             _entries = new DnEntry[1];
                             _entries[0] = entry;
                             _pkcs11Slot = new Pkcs11Slot(Slot);
-                            _pkcs11Slot.GenerateCsr(publicKeyInfo, _pubKeyInfo, _entries, Net.Pkcs11Admin.HashAlgorithm.SHA256, out subject, out csr);
+                            _pkcs11Slot.GenerateCsr(privateKeyInfo, _pubKeyInfo, _entries, Net.Pkcs11Admin.HashAlgorithm.SHA256, out subject, out csr);
                             string pkcs10 = System.Convert.ToBase64String(csr, 0, csr.Length);
 
                             //Gửi PKCS10 lên server
