@@ -173,12 +173,12 @@ namespace ElviZa
             var user = js.Deserialize<UserInfo>(this.tokenLogin);
 
             string apiName = "revokecert";
-            string jsonReturn = new JavaScriptSerializer().Serialize(new
+            string argument = new JavaScriptSerializer().Serialize(new
             {
                 serialNumber = serialNumber,
                 token = user.token
             });
-            string result = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
+            string result = GetFromAPI.GetDataFromApiWeb(apiName, argument);
 
             switch (result)
             {
@@ -196,14 +196,14 @@ namespace ElviZa
             var user = js.Deserialize<UserInfo>(this.tokenLogin);
 
             string apiName = "createcert";
-            string jsonReturn = new JavaScriptSerializer().Serialize(new
+            string argument = new JavaScriptSerializer().Serialize(new
             {
                 Pkcs10 = pPkcs10,
                 requestId = pRequetId,
                 token = user.token,
                 tid = pTokenId
             });
-            string result = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
+            string result = GetFromAPI.GetDataFromApiWeb(apiName, argument);
 
             switch (result)
             {
@@ -220,11 +220,11 @@ namespace ElviZa
         public string GetTokenVersion(string tokenSerrial)
         {
             string apiName = "gettokenversion";
-            string jsonReturn = new JavaScriptSerializer().Serialize(new
+            string argument = new JavaScriptSerializer().Serialize(new
             {
                 tokenSerial = tokenSerrial
             });
-            string result = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
+            string result = GetFromAPI.GetDataFromApiWeb(apiName, argument);
 
             switch (result)
             {
@@ -244,16 +244,16 @@ namespace ElviZa
 
             var user = js.Deserialize<UserInfo>(this.tokenLogin);
             string apiName = "chechexiststoken";
-            string jsonReturn = new JavaScriptSerializer().Serialize(new
+            string argument = new JavaScriptSerializer().Serialize(new
             {
                 tokenSerial = pTokenSerial,
                 token = user.token,
                 taxCode = pTaxCode,
                 serialNumber = pSerialNumber
             });
-            string resutlTokenVersion = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
+            string jsonReturn = GetFromAPI.GetDataFromApiWeb(apiName, argument);
 
-            switch (resutlTokenVersion)
+            switch (jsonReturn)
             {
                 case "-2":
                     throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
@@ -276,7 +276,7 @@ namespace ElviZa
 
             var user = js.Deserialize<UserInfo>(this.tokenLogin);
             string apiName = "getcertenrollment";
-            string jsonReturn = new JavaScriptSerializer().Serialize(new
+            string argument = new JavaScriptSerializer().Serialize(new
             {
                 messageRefId = pMessageId,
                 requestId = pRequetId,
@@ -286,7 +286,7 @@ namespace ElviZa
                 certOld = pCertOld,
                 islost = "4"
             });
-            string result = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
+            string result = GetFromAPI.GetDataFromApiWeb(apiName, argument);
 
             switch (result)
             {
@@ -308,14 +308,14 @@ namespace ElviZa
 
             var user = js.Deserialize<UserInfo>(this.tokenLogin);
             string apiName = "UpdateCerType";
-            string jsonReturn = new JavaScriptSerializer().Serialize(new
+            string argument = new JavaScriptSerializer().Serialize(new
             {
                 token = user.token,
                 userId = user.user_id,
                 usr_name = pusername,
                 usr_ParNodID = pgentype
             });
-            string result = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
+            string result = GetFromAPI.GetDataFromApiWeb(apiName, argument);
 
             switch (result)
             {
@@ -331,12 +331,12 @@ namespace ElviZa
         public void DeleteError(string pRequetId, string pUniqueid)
         {
             string apiName = "deleteerror";
-            string jsonReturn = new JavaScriptSerializer().Serialize(new
+            string argument = new JavaScriptSerializer().Serialize(new
             {
                 requestId = pRequetId,
                 uniqueid = pUniqueid
             });
-            string result = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
+            string result = GetFromAPI.GetDataFromApiWeb(apiName, argument);
 
             switch (result)
             {
@@ -348,11 +348,11 @@ namespace ElviZa
         public void UpdateCertImported(string serialNumber)
         {
             string apiName = "UpdateCertImported";
-            string jsonReturn = new JavaScriptSerializer().Serialize(new
+            string argument = new JavaScriptSerializer().Serialize(new
             {
                 serialNumber = serialNumber
             });
-            string result = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
+            string result = GetFromAPI.GetDataFromApiWeb(apiName, argument);
 
             switch (result)
             {
@@ -364,12 +364,12 @@ namespace ElviZa
         public void UpdateErrorApprove(string pRequetId, string pUniqueid)
         {
             string apiName = "UpdateErrorAprroveStatus";
-            string jsonReturn = new JavaScriptSerializer().Serialize(new
+            string argument = new JavaScriptSerializer().Serialize(new
             {
                 requestId = pRequetId,
                 uniqueid = pUniqueid
             });
-            string result = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
+            string result = GetFromAPI.GetDataFromApiWeb(apiName, argument);
 
             switch (result)
             {
@@ -381,11 +381,11 @@ namespace ElviZa
         public void DeleteErrorv2(string pRequetId)
         {
             string apiName = "deleteerrorV2";
-            string jsonReturn = new JavaScriptSerializer().Serialize(new
+            string argument = new JavaScriptSerializer().Serialize(new
             {
                 requestId = pRequetId,
             });
-            string result = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
+            string result = GetFromAPI.GetDataFromApiWeb(apiName, argument);
 
             switch (result)
             {
@@ -397,12 +397,12 @@ namespace ElviZa
         public void UpdateError(string pRequetId, string pUniqueid)
         {
             string apiName = "updateerrorstatus";
-            string jsonReturn = new JavaScriptSerializer().Serialize(new
+            string argument = new JavaScriptSerializer().Serialize(new
             {
                 requestId = pRequetId,
                 uniqueid = pUniqueid
             });
-            string result = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
+            string result = GetFromAPI.GetDataFromApiWeb(apiName, argument);
 
             switch (result)
             {
@@ -415,13 +415,13 @@ namespace ElviZa
         {
             bool result = false;
             string apiName = "CheckOTP";
-            string jsonReturn = new JavaScriptSerializer().Serialize(new
+            string argument = new JavaScriptSerializer().Serialize(new
             {
                 checker = pStrOTP,
             });
-            string resultVersion = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
+            string jsonReturn = GetFromAPI.GetDataFromApiWeb(apiName, argument);
 
-            switch (resultVersion)
+            switch (jsonReturn)
             {
                 case "-2":
                     throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
@@ -439,23 +439,21 @@ namespace ElviZa
 
         public string CreateClientGenData(ClientGen cg)
         {
-            string result = "";
             JavaScriptSerializer js = new JavaScriptSerializer();
 
             var user = js.Deserialize<UserInfo>(this.tokenLogin);
             cg.token = user.token;
             string apiName = "CreateClientGenData";
-            string jsonReturn = new JavaScriptSerializer().Serialize(cg);
-            string resultUserInfo = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
+            string argument = new JavaScriptSerializer().Serialize(cg);
+            string result = GetFromAPI.GetDataFromApiWeb(apiName, argument);
 
-            switch (resultUserInfo)
+            switch (result)
             {
                 case "-2":
                     throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
                 case "0":
                     throw new TimeoutException("Phiên làm việc đã hết hạn");
             }
-            result = resultUserInfo;
 
             return result;
         }
@@ -466,14 +464,14 @@ namespace ElviZa
 
             var user = js.Deserialize<UserInfo>(this.tokenLogin);
             string apiName = "enrollerrorcert";
-            string jsonReturn = new JavaScriptSerializer().Serialize(new
+            string argument = new JavaScriptSerializer().Serialize(new
             {
                 token = user.token,
                 uniqueid = pUniqueid,
                 requestId = pRequestID,
                 islost = "4"
             });
-            string result = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
+            string result = GetFromAPI.GetDataFromApiWeb(apiName, argument);
             switch (result)
             {
                 case "-2":
@@ -490,14 +488,14 @@ namespace ElviZa
 
             var user = js.Deserialize<UserInfo>(this.tokenLogin);
             string apiName = "enrollerrorcertwithnewAPI";
-            string jsonReturn = new JavaScriptSerializer().Serialize(new
+            string argument = new JavaScriptSerializer().Serialize(new
             {
                 token = user.token,
                 uniqueid = pUniqueid,
                 requestId = prequestid,
                 strTokenSerial = tokenserial
             });
-            string result = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
+            string result = GetFromAPI.GetDataFromApiWeb(apiName, argument);
             switch (result)
             {
                 case "-2":
@@ -518,23 +516,21 @@ namespace ElviZa
 
             var user = js.Deserialize<UserInfo>(this.tokenLogin);
             string apiName = "GetTaxCodeBySerialNumber";
-            string jsonReturn = new JavaScriptSerializer().Serialize(new
+            string argument = new JavaScriptSerializer().Serialize(new
             {
                 serialNumber = serialNumber,
                 token = user.token
             });
-            string result = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
+            string result = GetFromAPI.GetDataFromApiWeb(apiName, argument);
             switch (result)
             {
                 case "-2":
                     throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
                 case "0":
-                    result = "";
                     throw new TimeoutException("Phiên làm việc đã hết hạn");
                 default:
                     if (result == "")
                     {
-                        result = "";
                         throw new KeyNotFoundException("Không tìm thấy yêu cầu!");
                     }
                     break;
@@ -549,23 +545,21 @@ namespace ElviZa
 
             var user = js.Deserialize<UserInfo>(this.tokenLogin);
             string apiName = "CheckCertRevoker";
-            string jsonReturn = new JavaScriptSerializer().Serialize(new
+            string argument = new JavaScriptSerializer().Serialize(new
             {
                 serialNumber = serialNumber,
                 token = user.token
             });
-            string result = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
+            string result = GetFromAPI.GetDataFromApiWeb(apiName, argument);
             switch (result)
             {
                 case "-2":
                     throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
                 case "0":
-                    result = "";
                     throw new TimeoutException("Phiên làm việc đã hết hạn");
                 default:
                     if (result == "")
                     {
-                        result = "";
                         throw new KeyNotFoundException("Không tìm thấy yêu cầu!");
                     }
                     break;
@@ -577,11 +571,11 @@ namespace ElviZa
         public string CheckFistTimeExport(string serialNumber)
         {
             string apiName = "CheckFirstTimeExport";
-            string jsonReturn = new JavaScriptSerializer().Serialize(new
+            string argument = new JavaScriptSerializer().Serialize(new
             {
                 serialNumber = serialNumber.ToUpper()
             });
-            string result = GetFromAPI.GetDataFromApiSign(apiName, jsonReturn);
+            string result = GetFromAPI.GetDataFromApiSign(apiName, argument);
             return result;
         }
 
@@ -591,25 +585,23 @@ namespace ElviZa
 
             var user = js.Deserialize<UserInfo>(this.tokenLogin);
             string apiName = "GetCertificationInfomation";
-            string jsonReturn = new JavaScriptSerializer().Serialize(new
+            string argument = new JavaScriptSerializer().Serialize(new
             {
                 userId = user.user_id,
                 token = user.token,
                 taxCode_IdNum = taxCode_IdNum,
                 serialNumber = serialNumber
             });
-            string result = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
+            string result = GetFromAPI.GetDataFromApiWeb(apiName, argument);
             switch (result)
             {
                 case "-2":
                     throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
                 case "0":
-                    result = "";
                     throw new TimeoutException("Phiên làm việc đã hết hạn");
                 default:
                     if (result == "[]")
                     {
-                        result = "";
                         throw new KeyNotFoundException("Không tìm thấy yêu cầu!");
                     }
                     break;
@@ -625,25 +617,23 @@ namespace ElviZa
 
             var user = js.Deserialize<UserInfo>(this.tokenLogin);
             string apiName = "GetCertificationInfomationV2";
-            string jsonReturn = new JavaScriptSerializer().Serialize(new
+            string argument = new JavaScriptSerializer().Serialize(new
             {
                 userId = user.user_id,
                 token = user.token,
                 taxCode_IdNum = taxCode_IdNum,
                 serialNumber = serialNumber
             });
-            string resultReturn = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
+            string resultReturn = GetFromAPI.GetDataFromApiWeb(apiName, argument);
             switch (resultReturn)
             {
                 case "-2":
                     throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
                 case "0":
-                    resultReturn = "";
                     throw new TimeoutException("Phiên làm việc đã hết hạn");
                 default:
                     if (resultReturn == "[]")
                     {
-                        resultReturn = "";
                         throw new KeyNotFoundException("Không tìm thấy yêu cầu!");
                     }
                     else
@@ -666,7 +656,7 @@ namespace ElviZa
 
                 var user = js.Deserialize<UserInfo>(this.tokenLogin);
                 string apiName = "CreateCertAPINew";
-                string jsonReturn = new JavaScriptSerializer().Serialize(new
+                string argument = new JavaScriptSerializer().Serialize(new
                 {
                     pkcs10 = PKCS10,
                     requestId = pRequestID,
@@ -675,18 +665,16 @@ namespace ElviZa
                     tokensN = pTokenID,
                     certOld = pCertOld
                 });
-                string result = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
+                string result = GetFromAPI.GetDataFromApiWeb(apiName, argument);
                 switch (result)
                 {
                     case "-2":
                         throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
                     case "0":
-                        result = "";
                         throw new KeyNotFoundException("Không tìm thấy yêu cầu!");
                     default:
                         if (result == "[]")
                         {
-                            result = "";
                             throw new KeyNotFoundException("Không tìm thấy yêu cầu!");
                         }
                         JavaScriptSerializer js1 = new JavaScriptSerializer();
@@ -720,7 +708,7 @@ namespace ElviZa
 
                 var user = js.Deserialize<UserInfo>(this.tokenLogin);
                 string apiName = "CreateCertAPINew";
-                string jsonReturn = new JavaScriptSerializer().Serialize(new
+                string argument = new JavaScriptSerializer().Serialize(new
                 {
                     pkcs10 = PKCS10,
                     requestId = pRequestID,
@@ -729,18 +717,16 @@ namespace ElviZa
                     tokensN = pTokenID,
                     certOld = pCertOld
                 });
-                string result = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
+                string result = GetFromAPI.GetDataFromApiWeb(apiName, argument);
                 switch (result)
                 {
                     case "-2":
                         throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
                     case "0":
-                        result = "";
                         throw new KeyNotFoundException("Không tìm thấy yêu cầu!");
                     default:
                         if (result == "[]")
                         {
-                            result = "";
                             throw new KeyNotFoundException("Không tìm thấy yêu cầu!");
                         }
                         JavaScriptSerializer js1 = new JavaScriptSerializer();
@@ -788,18 +774,18 @@ namespace ElviZa
         public string GetTimeNow()
         {
             string apiName = "GetTimeNow";
-            string jsonReturn = new JavaScriptSerializer().Serialize(new
+            string argument = new JavaScriptSerializer().Serialize(new
             {
             });
-            string jsonReturntime = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
-            switch (jsonReturntime)
+            string jsonReturn = GetFromAPI.GetDataFromApiWeb(apiName, argument);
+            switch (jsonReturn)
             {
                 case "-2":
                     throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
                 case "":
                     throw new TimeoutException("Phiên làm việc đã hết hạn");
             }
-            return jsonReturntime;
+            return jsonReturn;
         }
 
         public string CheckSerialNumberTMS(string serialnumber)
@@ -845,27 +831,27 @@ namespace ElviZa
         public string GetexistURL(string pStrOTP)
         {
             string apiName = "GetexistURL";
-            string jsonReturn = new JavaScriptSerializer().Serialize(new
+            string argument = new JavaScriptSerializer().Serialize(new
             {
                 checker = pStrOTP,
             });
-            string resultVersion = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
-            if (resultVersion == "-2")
+            string jsonReturn = GetFromAPI.GetDataFromApiWeb(apiName, argument);
+            if (jsonReturn == "-2")
             {
                 throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
             }
-            return resultVersion;
+            return jsonReturn;
         }
 
         public string DeleteURLPath(string _otp, string _mst)
         {
             string apiName = "DeleteURLPath";
-            string jsonReturn = new JavaScriptSerializer().Serialize(new
+            string argument = new JavaScriptSerializer().Serialize(new
             {
                 otp = _otp,
                 mst = _mst
             });
-            string result = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
+            string result = GetFromAPI.GetDataFromApiWeb(apiName, argument);
             if (result == "-2")
             {
                 throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
@@ -878,7 +864,7 @@ namespace ElviZa
             try
             {
                 string apiName = "CreateCertClientAPINew";
-                string jsonReturn = new JavaScriptSerializer().Serialize(new
+                string argument = new JavaScriptSerializer().Serialize(new
                 {
                     pkcs10 = PKCS10,
                     requestId = pRequestID,
@@ -886,18 +872,16 @@ namespace ElviZa
                     usN = pTokenID,
                     certOld = pCertOld
                 });
-                string result = GetFromAPI.GetDataFromApiWeb(apiName, jsonReturn);
+                string result = GetFromAPI.GetDataFromApiWeb(apiName, argument);
                 switch (result)
                 {
                     case "-2":
                         throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
                     case "0":
-                        result = "";
                         throw new TimeoutException("Phiên làm việc đã hết hạn");
                     default:
                         if (result == "[]")
                         {
-                            result = "";
                             throw new KeyNotFoundException("Không tìm thấy yêu cầu!");
                         }
                         JavaScriptSerializer js1 = new JavaScriptSerializer();
