@@ -40,7 +40,7 @@ namespace ElviZa
             if (isEqual == false)
                 return;
 
-            string u = "revokecertclient";
+            string apiName = "revokecertclient";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
 
@@ -52,11 +52,11 @@ namespace ElviZa
 
             });
 
-            string re = GetFromAPI.GetDataFromApiWeb(u, data);
-            if (re == "-2")
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
+            if (response == "-2")
                 throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
             else
-                if (re == "0")
+                if (response == "0")
                     throw new System.TimeoutException("OTP đã bị thay đổi!");
         }
         public string RequestCertClient(string pPkcs10,string pRequestId,string pTokenId)
@@ -65,7 +65,7 @@ namespace ElviZa
             if (isEqual == false)
                 return "";
 
-            string u = "CreateCertOnAppClient";
+            string apiName = "CreateCertOnAppClient";
             
             JavaScriptSerializer js = new JavaScriptSerializer();
 
@@ -77,16 +77,16 @@ namespace ElviZa
 
             });
 
-            string re = GetFromAPI.GetDataFromApiWeb(u, data);
-            if (re == "-2")
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
+            if (response == "-2")
                 throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
             else
-                if (re == "0")
+                if (response == "0")
                     throw new System.TimeoutException("Phiên làm việc đã hết hạn");
 
             JavaScriptSerializer jss = new JavaScriptSerializer();
 
-            UserInfo user = jss.Deserialize<UserInfo>(re);
+            UserInfo user = jss.Deserialize<UserInfo>(response);
             return user.token;
         }
         public string GetTokenVersion(string tokenSerrial)
@@ -95,27 +95,27 @@ namespace ElviZa
             if (isEqual == false)
                 return "";
 
-            string u = "gettokenversion";
+            string apiName = "gettokenversion";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
 
             var data = js.Serialize(new { tokenserial = tokenSerrial });
 
-            string re = GetFromAPI.GetDataFromApiWeb(u, data);
-            if (re == "-2")
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
+            if (response == "-2")
                 throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
             else
-                if (re == "0")
+                if (response == "0")
                     throw new System.TimeoutException("Phiên làm việc đã hết hạn");
-            return re;
+            return response;
         }
         public bool isExistTokenForExtendClient(string pTokenSerial, string pSerialNumber, string pRequestId,string pTaxCode,string pOTP)
         {
             bool isEqual = SecureClass.Secure.IsEqualTo(sec_pass, (SecureString)compareGuideID);
             if (isEqual == false)
                 return false;
-            bool ison = false;
-            string u = "chechexiststokenclient";
+            bool result = false;
+            string apiName = "chechexiststokenclient";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
 
@@ -128,17 +128,17 @@ namespace ElviZa
                 serial=pSerialNumber
             });
 
-            string re = GetFromAPI.GetDataFromApiWeb(u, data);
-            if (re == "-2")
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
+            if (response == "-2")
                 throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
             else
-                if (re == "0")
+                if (response == "0")
                     throw new System.TimeoutException("Phiên làm việc đã hết hạn");
                 else
-                    if (re == "1")
-                        ison = true;
-                    else ison = false;
-            return ison;
+                    if (response == "1")
+                        result = true;
+                    else result = false;
+            return result;
         }
         public string GetCertEnrollmentClient(string pMessageId, string pRequetId, string pTokenId, string pCertOld, string pOTP)
         {
@@ -146,7 +146,7 @@ namespace ElviZa
             if (isEqual == false)
                 return "";
 
-            string u = "getcertenrollmentclient";
+            string apiName = "getcertenrollmentclient";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -160,16 +160,16 @@ namespace ElviZa
                 typeApp="4"
             });
 
-            string re = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-            if (re == "-2")
+            if (response == "-2")
                 throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
             else
-                if (re == "0")
+                if (response == "0")
                 throw new System.TimeoutException("Phiên làm việc đã hết hạn");
 
             JavaScriptSerializer jss = new JavaScriptSerializer();
-            UserInfo user = jss.Deserialize<UserInfo>(re);
+            UserInfo user = jss.Deserialize<UserInfo>(response);
 
             return user.token;
 
@@ -177,28 +177,28 @@ namespace ElviZa
 
         public bool CheckExistOTP(string pStrOTP)
         {
-            bool re = false;
+            bool result = false;
             bool isEqual = SecureClass.Secure.IsEqualTo(sec_pass, (SecureString)compareGuideID);
 
             if (isEqual == false)
                 return false;
-            string u = "CheckOTP";
+            string apiName = "CheckOTP";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
 
             var data = js.Serialize(new { otp = pStrOTP });
 
-            string respone = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-            if (respone == "-2")
+            if (response == "-2")
                 throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
             else
-                if (respone == "0")
-                re = false;
+                if (response == "0")
+                result = false;
                 else
-                re = true;
+                result = true;
             
-            return re;
+            return result;
 
         }
         public string CreateClientGenData(ElviZa.ClientGen cg)
@@ -207,28 +207,26 @@ namespace ElviZa
 
             if (isEqual == false)
                 return "";
-            string re = "";
             JavaScriptSerializer jss = new JavaScriptSerializer();
             UserInfo user = jss.Deserialize<UserInfo>(tokenLogin);
 
             cg.token = user.token;
 
-            string u = "CreateClientGenData";
+            string apiName = "CreateClientGenData";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(cg);
 
-            string respone = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
             
-            if (respone == "-2")
+            if (response == "-2")
                 throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
             else
-                if (respone == "0")
+                if (response == "0")
                 throw new System.TimeoutException("Phiên làm việc đã hết hạn");
 
-            re = respone;
-            return re;
+            return response;
 
         }
 
@@ -238,7 +236,7 @@ namespace ElviZa
             if (isEqual == false)
                 return "";
 
-            string u = "enrollerrorcertclient";
+            string apiName = "enrollerrorcertclient";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -250,15 +248,15 @@ namespace ElviZa
                 typeApp= "4"
             });
 
-            string respone = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-            if (respone == "-2")
+            if (response == "-2")
                 throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
             else
-                if (respone == "0")
+                if (response == "0")
                 throw new System.TimeoutException("Phiên làm việc đã hết hạn");
 
-            return respone;
+            return response;
 
         }
 
@@ -268,7 +266,7 @@ namespace ElviZa
             if (isEqual == false)
                 return "-1";
 
-            string u = "GetRequestInfoBySerialOld";
+            string apiName = "GetRequestInfoBySerialOld";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -276,9 +274,9 @@ namespace ElviZa
                 serial = serialNumber
             });
 
-            string respone = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-            return respone;
+            return response;
 
         }
 
@@ -288,7 +286,7 @@ namespace ElviZa
             if (isEqual == false)
                 return "-1";
 
-            string u = "GetInfomationRequestBySerialNumberSHA256";
+            string apiName = "GetInfomationRequestBySerialNumberSHA256";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -297,9 +295,9 @@ namespace ElviZa
                 tokenid = tokenId
             });
 
-            string respone = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-            return respone;
+            return response;
         }
 
         public string GetInfomationRequestBySerialNumberSHA1(string customerId)
@@ -308,7 +306,7 @@ namespace ElviZa
             if (isEqual == false)
                 return "-1";
 
-            string u = "GetInfomationRequestBySerialNumberSHA1";
+            string apiName = "GetInfomationRequestBySerialNumberSHA1";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -317,9 +315,9 @@ namespace ElviZa
                 
             });
 
-            string respone = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-            return respone;
+            return response;
         }
 
         public string GetCustomerInfo(string customerId)
@@ -328,7 +326,7 @@ namespace ElviZa
             if (isEqual == false)
                 return "-1";
 
-            string u = "GetCustomerInfo";
+            string apiName = "GetCustomerInfo";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -337,9 +335,9 @@ namespace ElviZa
 
             });
 
-            string respone = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-            return respone;
+            return response;
         }
 
         public string GetContactInfo(string customerId)
@@ -348,7 +346,7 @@ namespace ElviZa
             if (isEqual == false)
                 return "-1";
 
-            string u = "GetContactByIdNewData";
+            string apiName = "GetContactByIdNewData";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -356,9 +354,9 @@ namespace ElviZa
                 customerId = customerId,
             });
 
-            string respone = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-            return respone;
+            return response;
         }
 
 
@@ -369,7 +367,7 @@ namespace ElviZa
             if (isEqual == false)
                 return "";
 
-            string u = "GetRequestByOldSerialNumber";
+            string apiName = "GetRequestByOldSerialNumber";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -377,9 +375,9 @@ namespace ElviZa
                 serial = serialNumber
             });
 
-            string respone = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-            return respone;
+            return response;
 
         }
 
@@ -390,7 +388,7 @@ namespace ElviZa
             if (isEqual == false)
                 return "";
 
-            string u = "CheckCertCompensation";
+            string apiName = "CheckCertCompensation";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -399,9 +397,9 @@ namespace ElviZa
                 tokenid=tokenId
             });
 
-            string re = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-            return re;
+            return response;
 
         }
 
@@ -412,7 +410,7 @@ namespace ElviZa
             if (isEqual == false)
                 return "";
 
-            string u = "GetOTPByRequestID";
+            string apiName = "GetOTPByRequestID";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -421,15 +419,15 @@ namespace ElviZa
                 status = "1"
             });
 
-            string re = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-            if (re == "-2")
+            if (response == "-2")
                 throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
             else
-                if (re == "")
+                if (response == "")
                 throw new System.TimeoutException("Phiên làm việc đã hết hạn");
 
-            return re;
+            return response;
 
         }
 
@@ -439,7 +437,7 @@ namespace ElviZa
             if (isEqual == false)
                 return "";
 
-            string u = "GetTimeNow";
+            string apiName = "GetTimeNow";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -447,15 +445,15 @@ namespace ElviZa
 
             });
 
-            string re = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-            if (re == "-2")
+            if (response == "-2")
                 throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
             else
-                if (re == "")
+                if (response == "")
                 throw new System.TimeoutException("Phiên làm việc đã hết hạn");
 
-            return re;
+            return response;
 
         }
 
@@ -466,8 +464,7 @@ namespace ElviZa
             if (isEqual == false)
                 return "";
 
-            string re = "";
-            string u = "CheckTokenInputByRequestID";
+            string apiName = "CheckTokenInputByRequestID";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -477,17 +474,16 @@ namespace ElviZa
                 otp=OTP
             });
 
-            string respone = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-            if (respone == "-2")
+            if (response == "-2")
                 throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
             else
-                if (respone == "0")
+                if (response == "0")
                 throw new System.TimeoutException("OTP đã bị thay đổi!");
 
             
-            re = respone;
-            return re;
+            return response;
 
         }
 
@@ -498,14 +494,14 @@ namespace ElviZa
             if (isEqual == false)
                 return "";
 
-            string u = "InsertAttachDocument";
+            string apiName = "InsertAttachDocument";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(attDocs);
 
-            string re = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-            return re;
+            return response;
 
         }
 
@@ -515,7 +511,7 @@ namespace ElviZa
             if (isEqual == false)
                 return "";
 
-            string u = "CheckAttachDocument";
+            string apiName = "CheckAttachDocument";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -523,9 +519,9 @@ namespace ElviZa
                 requestid = requestId
             });
 
-            string re = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-            return re;
+            return response;
 
         }
 
@@ -536,7 +532,7 @@ namespace ElviZa
             if (isEqual == false)
                 return "";
 
-            string u = "GetCertError";
+            string apiName = "GetCertError";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -544,9 +540,9 @@ namespace ElviZa
                 tokenId = tokenId
             });
 
-            string re = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-            return re;
+            return response;
 
         }
         public string GetErrorCertEnrollment(string tokenId)
@@ -555,7 +551,7 @@ namespace ElviZa
             if (isEqual == false)
                 return "";
 
-            string u = "GetErrorCertEnrollmentByAppExtend";
+            string apiName = "GetErrorCertEnrollmentByAppExtend";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -563,15 +559,15 @@ namespace ElviZa
                 tokenId = tokenId
             });
 
-            string re = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-            return re;
+            return response;
 
         }
 
         public void DeleteError(string pRequetId, string pUniqueid)
         {
-            string u = "deleteerror";
+            string apiName = "deleteerror";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -580,7 +576,7 @@ namespace ElviZa
                 pUniqueid = pUniqueid
             });
 
-            string respone = GetFromAPI.GetDataFromApiWeb(u, data);
+            GetFromAPI.GetDataFromApiWeb(apiName, data);
 
             
         }
@@ -588,7 +584,7 @@ namespace ElviZa
 
         public string RenderCertification(string serialNumber,string taxCode_IdNum,string eMail)
         {
-            string u = "RenderCertification";
+            string apiName = "RenderCertification";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -599,25 +595,24 @@ namespace ElviZa
 
             });
 
-            string respone = GetFromAPI.GetDataFromApiSign(u, data);
+            string response = GetFromAPI.GetDataFromApiSign(apiName, data);
 
-            if (respone == "-2")
+            if (response == "-2")
                     throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
             else
-                        if (respone == "")
+                        if (response == "")
                 {
-                    respone = "";
                     throw new System.Collections.Generic.KeyNotFoundException("Không tìm thấy yêu cầu!");
                 }
                         
                 
-            return respone;
+            return response;
 
         }
 
         public string RenderCertificationHSM(string serialNumber)
         {
-            string u = "RenderCertificationHSM";
+            string apiName = "RenderCertificationHSM";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -626,25 +621,24 @@ namespace ElviZa
 
             });
 
-            string respone = GetFromAPI.GetDataFromApiSign(u, data);
+            string response = GetFromAPI.GetDataFromApiSign(apiName, data);
 
-            if (respone == "-2")
+            if (response == "-2")
                 throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
             else
-                        if (respone == "")
+                        if (response == "")
             {
-                respone = "";
                 throw new System.Collections.Generic.KeyNotFoundException("Không tìm thấy yêu cầu!");
             }
 
 
-            return respone;
+            return response;
 
         }
 
         public string CheckCertRevokerAppClient(string serialNumber)
         {
-            string u = "CheckCertRevokerAppClient";
+            string apiName = "CheckCertRevokerAppClient";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -652,31 +646,29 @@ namespace ElviZa
                 serial = serialNumber
             });
 
-            string respone = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-            if (respone == "-2")
+            if (response == "-2")
                 throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
             else
-                if (respone == "0")
+                if (response == "0")
             {
-                respone = "";
                 throw new System.TimeoutException("Phiên làm việc đã hết hạn");
             }
 
-            if (respone == "")
+            if (response == "")
             {
-                respone = "";
                 throw new System.Collections.Generic.KeyNotFoundException("Không tìm thấy yêu cầu!");
             }
 
-            return respone;
+            return response;
 
         }
 
         public void AddLogGenCertError(string content, string taxCode, string tokenID, string typeError,string onApp, string requestid, string otp, string action)
         {
 
-            string u = "AddLogGenCertError";
+            string apiName = "AddLogGenCertError";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -692,39 +684,37 @@ namespace ElviZa
                 action= action
             });
 
-            string re = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-            if (re == "-2")
+            if (response == "-2")
                 throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
             else
-                if (re == "0")
+                if (response == "0")
                 throw new System.TimeoutException("Phiên làm việc đã hết hạn");         
 
         }
 
         public string GetInfomationCertByOTP(string idNumber, string otp)
         {
-            string u = "GetInfomationCertByOTP";
+            string apiName = "GetInfomationCertByOTP";
 
             var data = "{\"idNumber\":\"" + idNumber + "\",\"otp\":\"" + otp + "\"}";
-            string re = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-            if (re == "-2")
+            if (response == "-2")
                 throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
             else
-            if (re == "0")
+            if (response == "0")
             {
-                re = "0";
-                return re;                
+                return response;                
             }                 
             else
-                if (re == "")
+                if (response == "")
             {
-                re = null;
                 throw new System.Collections.Generic.KeyNotFoundException("Không tìm thấy yêu cầu!");
             }
 
-            return re;
+            return response;
         }
 
 
@@ -734,7 +724,7 @@ namespace ElviZa
             if (isEqual == false)
                 return "";
 
-            string u = "GetCertificationInfomationnoAuthentication";
+            string apiName = "GetCertificationInfomationnoAuthentication";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -744,21 +734,21 @@ namespace ElviZa
                 serial = serialNumber
             });
 
-            string re = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-            if (re == "-2")
+            if (response == "-2")
                 throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
             else
-                if (re == "0")
+                if (response == "0")
                 throw new System.TimeoutException("Phiên làm việc đã hết hạn");
 
-            return re;
+            return response;
 
         }
 
         public string DeleteURLPath(string _otp, string _mst)
         {
-            string u = "DeleteURLPath";
+            string apiName = "DeleteURLPath";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -767,18 +757,18 @@ namespace ElviZa
                 taxcode = _mst
             });
 
-            string re = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-            if (re == "-2")
+            if (response == "-2")
                 throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
 
-            return re;
+            return response;
 
         }
 
         public string CheckSerialNumberTMS(string serialnumber)
         {
-            string u = "CheckSerialNumberOnTMS";
+            string apiName = "CheckSerialNumberOnTMS";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -786,19 +776,19 @@ namespace ElviZa
                 serialnumber = serialnumber
             });
 
-            string re = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-            if (re == "-2")
+            if (response == "-2")
                 throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
 
-            return re;
+            return response;
 
         }
         public string CreateCertforExceptionClient(string PKCS10, string pRequestID,  string pTokenID, string pCertOld)
         {
             try
             {
-                string u = "CreateCertClientAPINew";
+                string apiName = "CreateCertClientAPINew";
                 JavaScriptSerializer js = new JavaScriptSerializer();
                 var data = js.Serialize(new
                 {
@@ -809,26 +799,24 @@ namespace ElviZa
                     certold = pCertOld
                 });
 
-                string re = GetFromAPI.GetDataFromApiWeb(u, data);
+                string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-                if (re == "-2")
+                if (response == "-2")
                     throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
                 else
-                        if (re == "0")
+                        if (response == "0")
                 {
-                    re = "";
                     throw new System.Collections.Generic.KeyNotFoundException("Không tìm thấy yêu cầu!");
                 }
-                if (re == "[]")
+                if (response == "[]")
                 {
-                    re = "";
                     throw new System.Collections.Generic.KeyNotFoundException("Không tìm thấy yêu cầu!");
                 }
                 JavaScriptSerializer jss = new JavaScriptSerializer();
-                string _reData = jss.Deserialize<CertInfo>(re).CERTIFICATE;
-                if (_reData != null)
+                string resultCert = jss.Deserialize<CertInfo>(response).CERTIFICATE;
+                if (resultCert != null)
                 {
-                    return _reData;
+                    return resultCert;
                 }
                 return "0";
 
@@ -841,7 +829,7 @@ namespace ElviZa
 
         public void DeleteErrorV2(string pRequetId, string pUniqueid)
         {
-            string u = "deleteerrorV2";
+            string apiName = "deleteerrorV2";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -850,7 +838,7 @@ namespace ElviZa
                 pUniqueid = pUniqueid
             });
 
-            string respone = GetFromAPI.GetDataFromApiWeb(u, data);
+            GetFromAPI.GetDataFromApiWeb(apiName, data);
 
 
         }
@@ -860,7 +848,7 @@ namespace ElviZa
             if (isEqual == false)
                 return "";
 
-            string u = "enrollerrorcertwithnewAPIClient";
+            string apiName = "enrollerrorcertwithnewAPIClient";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -871,21 +859,21 @@ namespace ElviZa
                 otp = pOTP
             }) ;
 
-            string respone = GetFromAPI.GetDataFromApiWeb(u, data);
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
 
-            if (respone == "-2")
+            if (response == "-2")
                 throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
             else
-                if (respone == "0")
+                if (response == "0")
                 throw new System.TimeoutException("Phiên làm việc đã hết hạn");
 
-            return respone;
+            return response;
 
         }
 
         public void UpdateErrorApprove(string pRequetId, string pUniqueid)
         {
-            string u = "UpdateErrorAprroveStatus";
+            string apiName = "UpdateErrorAprroveStatus";
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             var data = js.Serialize(new
@@ -894,8 +882,8 @@ namespace ElviZa
                 pUniqueid = pUniqueid
             });
 
-            string respone = GetFromAPI.GetDataFromApiWeb(u, data);
-            if (respone == "-2")
+            string response = GetFromAPI.GetDataFromApiWeb(apiName, data);
+            if (response == "-2")
                 throw new SecurityException("Bạn không có quyền truy cập ứng dụng");
 
         }
