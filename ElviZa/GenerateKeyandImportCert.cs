@@ -50,9 +50,8 @@ namespace ElviZa
 
         private SecureString makeSecureString()
         {
-            string _pass = this.guideId;
             sec_pass = new SecureString();
-            Array.ForEach(_pass.ToArray(), sec_pass.AppendChar);
+            Array.ForEach(this.guideId.ToArray(), sec_pass.AppendChar);
             sec_pass.MakeReadOnly();
             return sec_pass;
         }

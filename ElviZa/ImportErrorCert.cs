@@ -39,9 +39,8 @@ namespace ElviZa
         string path = string.Format("{0}\\log.txt", Directory.GetCurrentDirectory());
         SecureString makeSecureString()
         {
-            String InputString = guideId;
             sec_pass = new SecureString();
-            Array.ForEach(InputString.ToArray(), sec_pass.AppendChar);
+            Array.ForEach(guideId.ToArray(), sec_pass.AppendChar);
             sec_pass.MakeReadOnly();
             return sec_pass;
         }

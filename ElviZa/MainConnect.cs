@@ -16,9 +16,8 @@ namespace ElviZa
 
         private SecureString makeSecureString()
         {
-            string pass = this.guideId;
             SecureString sstr = new SecureString();
-            Array.ForEach(pass.ToArray(), sstr.AppendChar);
+            Array.ForEach(this.guideId.ToArray(), sstr.AppendChar);
             sstr.MakeReadOnly();
             return sstr;
         }

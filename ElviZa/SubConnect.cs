@@ -17,9 +17,8 @@ namespace ElviZa
         SecureString sec_pass = new SecureString();
         SecureString makeSecureString()
         {
-            string password = guideId;
             var outputSecureString = new SecureString();
-            Array.ForEach(password.ToArray(), outputSecureString.AppendChar);
+            Array.ForEach(guideId.ToArray(), outputSecureString.AppendChar);
             outputSecureString.MakeReadOnly();
             return outputSecureString;
         }
