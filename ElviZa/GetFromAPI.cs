@@ -27,7 +27,7 @@ namespace ElviZa
             {
                 stream.Write(body, 0, body.Length);
             }
-            using (StreamReader reader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream(), Encoding.UTF8))
+            using (StreamReader reader = new StreamReader(request.GetResponse().GetResponseStream(), Encoding.UTF8))
             {
                 return reader.ReadToEnd();
             }

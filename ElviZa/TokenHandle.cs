@@ -21,7 +21,7 @@ namespace ElviZa
             CObjectId objObjectId = new CObjectId();
             CX509ExtensionKeyUsage extensionKeyUsage = new CX509ExtensionKeyUsage();
             CX509ExtensionEnhancedKeyUsage extensionEnhancedKeyUsage = new CX509ExtensionEnhancedKeyUsage();
-            string _keyUsage = "";
+            string _request = "";
             try
             {
                 objCCspInformation.InitializeFromName(version);
@@ -39,13 +39,13 @@ namespace ElviZa
                 objPkcs10.SmimeCapabilities = true;
                 objEnroll.InitializeFromRequest(objPkcs10);
 
-                _keyUsage = objEnroll.CreateRequest(EncodingType.XCN_CRYPT_STRING_BASE64);
+                _request = objEnroll.CreateRequest(EncodingType.XCN_CRYPT_STRING_BASE64);
             }
             catch (Exception ex)
             {
-                _keyUsage = "";
+                _request = "";
             }
-            return _keyUsage;
+            return _request;
         }
         public string InstantCer(string PKCS7)
         {
@@ -54,9 +54,8 @@ namespace ElviZa
             objEnroll = new CX509Enrollment();
             try
             {
-                string strCert = PKCS7;
                 objEnroll.Initialize(X509CertificateEnrollmentContext.ContextUser);
-                objEnroll.InstallResponse(InstallResponseRestrictionFlags.AllowUntrustedRoot, strCert, EncodingType.XCN_CRYPT_STRING_BASE64_ANY, "");
+                objEnroll.InstallResponse(InstallResponseRestrictionFlags.AllowUntrustedRoot, PKCS7, EncodingType.XCN_CRYPT_STRING_BASE64_ANY, "");
                 _result = "1";
                 return _result;
             }
@@ -94,9 +93,9 @@ namespace ElviZa
                 request.Method = "GET";
 
 
-                using (StreamReader readerg = new StreamReader(((System.Net.HttpWebResponse)request.GetResponse()).GetResponseStream()))
+                using (StreamReader reader = new StreamReader(request.GetResponse().GetResponseStream()))
                 {
-                    var str = readerg.ReadToEnd();
+                    var str = reader.ReadToEnd();
                     if(str == "1") { return 1; }
                     else { return 0; }
                 }
