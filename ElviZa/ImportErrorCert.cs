@@ -61,17 +61,12 @@ namespace ElviZa
                         session.Login(CKU.CKU_USER, tokenpassword);
                         _pkcs11Slot = new Pkcs11Slot(slot);
 
-                        var uniqueId = "";
-                        var requestid = "";
-
                         if (!CheckTime())
                         {
                             return 15;
                         }
                         else
                         {
-                            uniqueId = _uniqueId;                          
-                            requestid = _requestid;
                             //decode pkcs7temp to p7b
                             string pkcs7;
                             if (GARROTIA_LOGIN.StyleofGen == 1)
@@ -90,8 +85,7 @@ namespace ElviZa
                             }
                             else
                             {
-                                pkcs7temp = mainConnect.GetErrorCertEnrollment(uniqueId, requestid);
-                                pkcs7 = pkcs7temp;
+                                pkcs7 = mainConnect.GetErrorCertEnrollment(_uniqueId, _requestid);
                                 File.WriteAllText(directory + @"CertificationV4.p7b", pkcs7);
                                 //lưu certification công khai
                                 var pkcs7Path = directory + "CertificationV4.p7b";
@@ -103,7 +97,6 @@ namespace ElviZa
                             }
 
                             var certfile = directory + "NewCertificationV4.cer";
-                            var certFilename = Path.GetFileName(certfile);
                             byte[] certificateBytes = File.ReadAllBytes(certfile);
                             if (ImportCertificate2(session, certificateBytes) == null)
                             {
@@ -123,7 +116,7 @@ namespace ElviZa
                             {
                                 //UPDATE TRẠNG THÁI
                                 MainConnect mc = new MainConnect(makeSecureString());
-                                mc.UpdateErrorApprove(requestid, uniqueId);
+                                mc.UpdateErrorApprove(_requestid, _uniqueId);
                                 session.Logout();
                                 var pubCert = directory + "NewCertificationV4.cer";
                                 var pkcs7Cert = directory + "CertificationV4.p7b";
@@ -211,29 +204,29 @@ namespace ElviZa
             {
                 SystemTime sysTime = new SystemTime();
                 TimeZone localZone = TimeZone.CurrentTimeZone;
-                DateTime t2Now = Util.GetTimeNow();
-                DateTime tNow = DateTime.Now;
+                DateTime serverNow = Util.GetTimeNow();
+                DateTime localNow = DateTime.Now;
                 if (localZone.StandardName != "SE Asia Standard Time")
                 {
-                    if (MessageBox.Show("Thời gian trên máy của bạn không chính xác. Thời gian hiện tại là " + t2Now.ToString("dd-MM-yyyy HH:mm") + "(GMT+7). Bạn có muốn thay đổi?", "Thông báo", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.No)
+                    if (MessageBox.Show("Thời gian trên máy của bạn không chính xác. Thời gian hiện tại là " + serverNow.ToString("dd-MM-yyyy HH:mm") + "(GMT+7). Bạn có muốn thay đổi?", "Thông báo", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.No)
                     {
                         return false;
                     }
                     else
                     {
-                        sysTime.SetSystemTimeZone("SE Asia Standard Time", t2Now);
+                        sysTime.SetSystemTimeZone("SE Asia Standard Time", serverNow);
                         return true;
                     }
                 }
-                else if (tNow < t2Now.AddMinutes(-5) || tNow > t2Now.AddMinutes(5))
+                else if (localNow < serverNow.AddMinutes(-5) || localNow > serverNow.AddMinutes(5))
                 {
-                    if (MessageBox.Show("Thời gian trên máy của bạn không chính xác. Thời gian hiện tại là " + t2Now.ToString("dd-MM-yyyy HH:mm") + "(GMT+7). Bạn có muốn thay đổi?", "Thông báo", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.No)
+                    if (MessageBox.Show("Thời gian trên máy của bạn không chính xác. Thời gian hiện tại là " + serverNow.ToString("dd-MM-yyyy HH:mm") + "(GMT+7). Bạn có muốn thay đổi?", "Thông báo", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.No)
                     {
                         return false;
                     }
                     else
                     {
-                        sysTime.SetSystemDateTime(t2Now);
+                        sysTime.SetSystemDateTime(serverNow);
                         return true;
                     }
                 }
