@@ -38,10 +38,10 @@ namespace ElviZa
         public static string GetDllForVersion(string version)
         {
             var list = TokenVersion.GetTokenVersions();
-            foreach (var mess in list)
+            foreach (var entry in list)
             {
-                if (mess.tokenversion.Equals(version, StringComparison.OrdinalIgnoreCase))
-                    return mess.tokendll;
+                if (entry.tokenversion.Equals(version, StringComparison.OrdinalIgnoreCase))
+                    return entry.tokendll;
             }
             return null;
         }
@@ -49,9 +49,9 @@ namespace ElviZa
         public static bool TokenExists(string token)
         {
             var tokens = TokenVersion.GetTokenVersions();
-            foreach (var mess in tokens)
+            foreach (var entry in tokens)
             {
-                if (mess.tokenversion.Equals(token, StringComparison.OrdinalIgnoreCase))
+                if (entry.tokenversion.Equals(token, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
