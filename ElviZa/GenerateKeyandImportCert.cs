@@ -178,8 +178,8 @@ namespace ElviZa
                                 if (this.ImportCertificate(session, filename, fileContent, ckaid, companyname) == false)
                                 {
                                     //Ajust ghi log loi Lỗi ghi CTS vào Token
-                                    MainConnect wbconnect1 = new MainConnect(makeSecureString(), Config.tokenIDlogin);
-                                    wbconnect1.AddLogGenCertError("Lỗi ghi CTS vào Token bằng App", _taxcode, _tokenserial, "6", "APP Đại lý V4 - 2025", "9");
+                                    MainConnect wbconnect = new MainConnect(makeSecureString(), Config.tokenIDlogin);
+                                    wbconnect.AddLogGenCertError("Lỗi ghi CTS vào Token bằng App", _taxcode, _tokenserial, "6", "APP Đại lý V4 - 2025", "9");
                                     string newCertFile = directory + @"NewCertificationV4.cer";
                                     string p7bFile = directory + @"CertificationV4.p7b";
                                     if (File.Exists(newCertFile))
@@ -236,13 +236,13 @@ namespace ElviZa
 
                             try
                             {
-                                MainConnect wbconnect1 = new MainConnect(makeSecureString(), Config.tokenIDlogin);
-                                wbconnect1.AddLogGenCertError("Lỗi không tạo được cặp khóa trên APP đại lý ", _taxcode, _tokenserial, "6", "APP Đại lý V4 - 2025", "7");
-                                string tokenversion = wbconnect1.GetTokenVersion(tokenserialv4);
+                                MainConnect wbconnect = new MainConnect(makeSecureString(), Config.tokenIDlogin);
+                                wbconnect.AddLogGenCertError("Lỗi không tạo được cặp khóa trên APP đại lý ", _taxcode, _tokenserial, "6", "APP Đại lý V4 - 2025", "7");
+                                string tokenversion = wbconnect.GetTokenVersion(tokenserialv4);
                                 string p10 = tokenHandle.CreateRequest(tokenversion);
                                 if (p10.Length > 50)
                                 {
-                                    string idcer = wbconnect1.RequestCert(p10, requestIDV4, tokenserialv4);
+                                    string idcer = wbconnect.RequestCert(p10, requestIDV4, tokenserialv4);
                                     uniqueIDV4 = idcer;
                                     Config.msgErrorCreateToken = "";
                                     alarmCounter = 1;
@@ -260,11 +260,11 @@ namespace ElviZa
                                 result = p10.Length <= 50 ? 7 : Config.msgErrorCreateToken == "" ? 1 : 2;
                                 return result;
                             }
-                            catch (Exception mess)
+                            catch (Exception ex)
                             {
-                                cGlobal.writeLog(mess, path);
-                                MainConnect wb = new MainConnect(makeSecureString(), Config.tokenIDlogin);
-                                wb.AddLogGenCertError("Lỗi ứng dụng không thể tạo được cặp khóa ", _taxcode, _tokenserial, "6", "APP Đại lý V4 - 2025", "7");
+                                cGlobal.writeLog(ex, path);
+                                MainConnect wbconnect = new MainConnect(makeSecureString(), Config.tokenIDlogin);
+                                wbconnect.AddLogGenCertError("Lỗi ứng dụng không thể tạo được cặp khóa ", _taxcode, _tokenserial, "6", "APP Đại lý V4 - 2025", "7");
                                 result = 11;
                                 return result;
                             }
@@ -278,29 +278,25 @@ namespace ElviZa
         public int InsertCertforV4(string PKCS10, string _taxCode, string _tokenSerial, string _requestId)
         {
             int result = 0;
-            string pkcs10 = "";
             MainConnect wbconnect = new MainConnect(makeSecureString(), Config.tokenIDlogin);
-            pkcs10 = PKCS10;
 
 
-            if (pkcs10 == "-1")
+            if (PKCS10 == "-1")
             {
                 wbconnect.AddLogGenCertError("Lỗi không tạo được PKCS10 bằng App", _taxCode, _tokenSerial, "3", "APP Đại lý V4 - 2025", "7");
                 result = 6;
                 return result;  // return 6: Loi khong tao Duoc PKCS10 tren client
             }
-            if (pkcs10.Length <= 50)
+            if (PKCS10.Length <= 50)
             {
                 wbconnect.AddLogGenCertError("Lỗi không tạo được PKCS10 bằng App", _taxCode, _tokenSerial, "3", "APP Đại lý V4 - 2025", "7");
                 result = 7;
                 return result;  // return 7 : Lỗi không tạo được PKCS10 trên token
             }
-            if (pkcs10.Length > 50)
+            if (PKCS10.Length > 50)
             {   //ghi CTS vào Token
 
-                string status = "";
-
-                status = wbconnect.RequestCert(pkcs10, _requestId, _tokenSerial);
+                string status = wbconnect.RequestCert(PKCS10, _requestId, _tokenSerial);
 
                 if (status != "0")
                 {
@@ -392,8 +388,7 @@ namespace ElviZa
                     {
                         exitFlag = true;
                         alarmCounter = maxCounter;
-                        string responseCert = p7bnew;
-                        File.WriteAllText(directory + @"CertificationV4.p7b", responseCert);
+                        File.WriteAllText(directory + @"CertificationV4.p7b", p7bnew);
 
                         string fullchainfile = directory + @"CertificationV4.p7b";
                         string passwpk = "12345678";
@@ -471,8 +466,7 @@ namespace ElviZa
                 try
                 {
                     MainConnect wbconnect = new MainConnect(makeSecureString(), Config.tokenIDlogin);
-                    string p7bnew = "";
-                    p7bnew = wbconnect.GetCertEnrollment(uniqueIDV4, requestIDV4, tokenserialv4, oldSerialNumber);
+                    string p7bnew = wbconnect.GetCertEnrollment(uniqueIDV4, requestIDV4, tokenserialv4, oldSerialNumber);
                     switch (p7bnew)
                     {
                         case "0":
